@@ -102,7 +102,7 @@ namespace UsabilityStudio
         {
             ExportArguments arguments = (ExportArguments)e.Argument;
 
-            string folder = IdHelper.GetSessionFolder(arguments.Session, arguments.project, arguments.test);
+            string folder = IdHelper.GetSessionPath(arguments.Session, arguments.project, arguments.test);
             string screenPath = folder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("MddnF/29arg=");
             string cameraPath = folder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("tSKI3xsQALw=");
             string sidecarPath = folder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("cQADOuqiwlI=");
@@ -203,7 +203,8 @@ namespace UsabilityStudio
         /// <summary>
         /// If the file exists, this tries to delete it and reuse the name. If the delete fails, it
         /// tries "&lt;name&gt; 1.avi" up to "&lt;name&gt; 99.avi" and returns the first name that
-        /// does not exist. After 99 attempts it falls back to the original name.
+        /// does not exist or whose file it could delete. After 99 attempts it falls back to the
+        /// original name.
         /// </summary>
         private string GetFreeFileName(string name)
         {
@@ -234,7 +235,7 @@ namespace UsabilityStudio
                     {
                         try
                         {
-                            System.IO.File.Delete(name);
+                            System.IO.File.Delete(newName);
                             return newName;
                         }
                         catch (System.Exception)
@@ -406,7 +407,7 @@ namespace UsabilityStudio
         private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             // The default output is the session folder plus the session name.
-            PathTextBox.Text = IdHelper.GetSessionFolder(Session, Project, Test) + Test.Name + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("AAcwS8Muf6U=");
+            PathTextBox.Text = IdHelper.GetSessionPath(Session, Project, Test) + Test.Name + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("AAcwS8Muf6U=");
             System.Windows.Input.Keyboard.Focus(PathTextBox);
         }
 

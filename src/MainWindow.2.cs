@@ -72,8 +72,8 @@ namespace UsabilityStudio
             // the rest of the handler from running.
             if (false == licenseInfo.IsRegistered && false == IsLicenseValid())
             {
-                LicenseWindow licenseWindow;
-                licenseWindow = new UsabilityStudio.LicenseWindow();
+                RegistrationWindow licenseWindow;
+                licenseWindow = new UsabilityStudio.RegistrationWindow();
                 licenseWindow.Owner = this;
                 licenseWindow.ShowDialog();
                 if (false == licenseInfo.IsRegistered && false == IsLicenseValid())
@@ -125,8 +125,8 @@ namespace UsabilityStudio
             {
                 if (false == IsLicenseValid())
                 {
-                    LicenseWindow licenseWindow;
-                    licenseWindow = new UsabilityStudio.LicenseWindow();
+                    RegistrationWindow licenseWindow;
+                    licenseWindow = new UsabilityStudio.RegistrationWindow();
                     licenseWindow.Owner = this;
                     licenseWindow.ShowDialog();
                 }
@@ -242,8 +242,8 @@ namespace UsabilityStudio
         {
             if (false == licenseInfo.IsRegistered && false == IsLicenseValid())
             {
-                LicenseWindow licenseWindow;
-                licenseWindow = new UsabilityStudio.LicenseWindow();
+                RegistrationWindow licenseWindow;
+                licenseWindow = new UsabilityStudio.RegistrationWindow();
                 licenseWindow.Owner = this;
                 licenseWindow.ShowDialog();
                 if (false == licenseInfo.IsRegistered && false == IsLicenseValid())
@@ -339,14 +339,14 @@ namespace UsabilityStudio
                                 Session selectedSession;
                                 selectedSession = (Session)(ctrlSessionsList.SelectedItem);
                                 System.Collections.Generic.ICollection<SessionFile> files;
-                                files = selectedSession.Files;
+                                files = selectedSession.Tasks;
                                 foreach (SessionFile file in files)
-                                    taskList += file.Text + ";";
+                                    taskList += file.Description + ";";
                             }
                             System.Random random;
                             random = new System.Random();
-                            LicenseState registration;
-                            registration = new LicenseState();
+                            RegistrationInfo registration;
+                            registration = new RegistrationInfo();
                             int marker;
                             // The value lies in 70..97 before adjustment and 70..98 after. It is
                             // forced odd when the registration name, company and key are all
@@ -355,11 +355,11 @@ namespace UsabilityStudio
                             // registration state.
                             marker = 70 + random.Next() % 28;
                             if ("" != registration.RegisteredName &&
-                                "" != registration.RegisteredCompany &&
-                                "" != registration.RegistrationKey &&
+                                "" != registration.RegisteredEmail &&
+                                "" != registration.ProductKey &&
                                 null != registration.RegisteredName &&
-                                null != registration.RegisteredCompany &&
-                                null != registration.RegistrationKey)
+                                null != registration.RegisteredEmail &&
+                                null != registration.ProductKey)
                             {
                                 if (0 == marker % 2)
                                     marker++;

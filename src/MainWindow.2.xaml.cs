@@ -18,7 +18,7 @@ namespace UsabilityStudio
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Fills each project's sessions. LoadSessionItems and LoadTestTasks walk project.sessions,
+        /// Fills each project's sessions. LoadSessionItems and LoadTestTasks walk project.Sessions,
         /// so they must run after this, or they find nothing.
         /// </summary>
         private void LoadTests()
@@ -27,25 +27,25 @@ namespace UsabilityStudio
             foreach (Project project in AppState.allProjects)
             {
                 // The project key is appended to the decrypted query text and closed with a quote.
-                DataTable dbTable = Db.ExecuteSqlSelect(DiagnosticsHelper.Decrypt("ewM+x/zd80W9TtybkG8HRU+H2LuWuL2JdytJem1qyDDlXbW8VTbCJA==") + project.ikey.ToString() + "'");
+                DataTable dbTable = Db.ExecuteSqlSelect(DiagnosticsHelper.Decrypt("ewM+x/zd80W9TtybkG8HRU+H2LuWuL2JdytJem1qyDDlXbW8VTbCJA==") + project.Id.ToString() + "'");
                 if (dbTable != null && 0 < dbTable.Rows.Count)
                 {
                     for (int i = 0; i < dbTable.Rows.Count; i++)
                     {
                         Session session = new Session();
-                        session.ikey = int.Parse(dbTable.Rows[i].ItemArray[0].ToString());
-                        session.Started = IdHelper.FromStoringDbText(dbTable.Rows[i].ItemArray[2].ToString());
-                        session.Name = IdHelper.FromStoringDbText(dbTable.Rows[i].ItemArray[3].ToString());
-                        session.Description = IdHelper.FromStoringDbText(dbTable.Rows[i].ItemArray[4].ToString());
+                        session.Id = int.Parse(dbTable.Rows[i].ItemArray[0].ToString());
+                        session.Started = IdHelper.EncodeTokens(dbTable.Rows[i].ItemArray[2].ToString());
+                        session.Name = IdHelper.EncodeTokens(dbTable.Rows[i].ItemArray[3].ToString());
+                        session.Description = IdHelper.EncodeTokens(dbTable.Rows[i].ItemArray[4].ToString());
                         // Recording names are not read from the row and start empty.
                         session.MasterScreenRecordName = "";
                         session.HelperScreenRecordName = "";
-                        session.TestLoggerName = IdHelper.FromStoringDbText(dbTable.Rows[i].ItemArray[6].ToString());
+                        session.TestLoggerName = IdHelper.EncodeTokens(dbTable.Rows[i].ItemArray[6].ToString());
                         // int.Parse throws on an empty or non-numeric column, which stops the load
                         // of all remaining projects.
                         session.TaskCount = int.Parse(dbTable.Rows[i].ItemArray[7].ToString());
                         session.TimeLimit = int.Parse(dbTable.Rows[i].ItemArray[8].ToString());
-                        project.sessions.Add(session);
+                        project.Sessions.Add(session);
                     }
                 }
             }
@@ -57,22 +57,22 @@ namespace UsabilityStudio
             // Get all session data from database
             foreach (Project project in AppState.allProjects)
             {
-                foreach (Session session in project.sessions)
+                foreach (Session session in project.Sessions)
                 {
-                    DataTable dbTable = Db.ExecuteSqlSelect(DiagnosticsHelper.Decrypt("ewM+x/zd80ULWvCkINH3khUwNOniEkSgiSNTxTMXnh73m+QDvR3NlA==") + session.ikey.ToString() + DiagnosticsHelper.Decrypt("0gO5V2ejU+M="));
+                    DataTable dbTable = Db.ExecuteSqlSelect(DiagnosticsHelper.Decrypt("ewM+x/zd80ULWvCkINH3khUwNOniEkSgiSNTxTMXnh73m+QDvR3NlA==") + session.Id.ToString() + DiagnosticsHelper.Decrypt("0gO5V2ejU+M="));
                     if (dbTable != null && 0 < dbTable.Rows.Count)
                     {
                         for (int i = 0; i < dbTable.Rows.Count; i++)
                         {
                             SessionFile taskData = new SessionFile();
-                            taskData.ikey = dbTable.Rows[i].ItemArray[0].GetHashCode();
-                            taskData.SessionKey = dbTable.Rows[i].ItemArray[1].GetHashCode();
+                            taskData.Id = dbTable.Rows[i].ItemArray[0].GetHashCode();
+                            taskData.SessionId = dbTable.Rows[i].ItemArray[1].GetHashCode();
                             taskData.TimeLimit = dbTable.Rows[i].ItemArray[2].GetHashCode();
-                            taskData.Description = IdHelper.FromStoringDbText(dbTable.Rows[i].ItemArray[3].ToString());
-                            // GroupId numbers the items of one session from 1 in load order, e.g.
+                            taskData.Description = IdHelper.EncodeTokens(dbTable.Rows[i].ItemArray[3].ToString());
+                            // SortOrder numbers the items of one session from 1 in load order, e.g.
                             // the third row gets 3.
-                            taskData.GroupId = session.TaskDataNodes.Count + 1;
-                            session.TaskDataNodes.Add(taskData);
+                            taskData.SortOrder = session.Tasks.Count + 1;
+                            session.Tasks.Add(taskData);
                         }
                     }
                 }
@@ -85,9 +85,9 @@ namespace UsabilityStudio
             //  Get all task data from database
             foreach (Project project in AppState.allProjects)
             {
-                foreach (Session session in project.sessions)
+                foreach (Session session in project.Sessions)
                 {
-                    DataTable dbTable = Db.ExecuteSqlSelect(DiagnosticsHelper.Decrypt("ewM+x/zd80V18oFOmwdsu5iPQ1bVkwffrn083LX+oHBktzsmO4NKNQ==") + session.ikey.ToString() + "'");
+                    DataTable dbTable = Db.ExecuteSqlSelect(DiagnosticsHelper.Decrypt("ewM+x/zd80V18oFOmwdsu5iPQ1bVkwffrn083LX+oHBktzsmO4NKNQ==") + session.Id.ToString() + "'");
                     if (dbTable != null && 0 < dbTable.Rows.Count)
                     {
                         for (int i = 0; i < dbTable.Rows.Count; i++)
@@ -95,7 +95,7 @@ namespace UsabilityStudio
                             TestTask task = new TestTask();
                             task.ikey = dbTable.Rows[i].ItemArray[0].GetHashCode();
                             task.SessionKey = dbTable.Rows[i].ItemArray[1].GetHashCode();
-                            task.Title = IdHelper.FromStoringDbText(dbTable.Rows[i].ItemArray[2].ToString());
+                            task.Title = IdHelper.EncodeTokens(dbTable.Rows[i].ItemArray[2].ToString());
                             task.Type = dbTable.Rows[i].ItemArray[3].GetHashCode();
 
                             session.logData.Add(task);
@@ -116,9 +116,9 @@ namespace UsabilityStudio
                 {
                     Testee actor = new Testee();
                     actor.ikey = actors.Rows[i].ItemArray[0].GetHashCode();
-                    actor.Name = IdHelper.FromStoringDbText(actors.Rows[i].ItemArray[1].ToString());
-                    actor.Description = IdHelper.FromStoringDbText(actors.Rows[i].ItemArray[2].ToString());
-                    actor.Profile = IdHelper.FromStoringDbText(actors.Rows[i].ItemArray[3].ToString());
+                    actor.Name = IdHelper.EncodeTokens(actors.Rows[i].ItemArray[1].ToString());
+                    actor.Description = IdHelper.EncodeTokens(actors.Rows[i].ItemArray[2].ToString());
+                    actor.Profile = IdHelper.EncodeTokens(actors.Rows[i].ItemArray[3].ToString());
                     actor.Age = actors.Rows[i].ItemArray[4].GetHashCode();
                     AppState.allTestees.Add(actor);
                 }
@@ -129,14 +129,14 @@ namespace UsabilityStudio
         void OnNewProjectClick(object sender, RoutedEventArgs e)
         {
             // Opening for project information
-            NewProjectDialog newProject = new NewProjectDialog();
+            ProjectNameDialog newProject = new ProjectNameDialog();
             newProject.Owner = this;
             newProject.Projects = AppState.allProjects;
             // The licence is checked before the dialog opens. If it is still invalid after the
             // licence window closes, the application shuts down instead of creating anything.
             if (licenseInfo.IsRegistered == false && !IsLicenseValid())
             {
-                LicenseWindow licenseWin = new LicenseWindow();
+                RegistrationWindow licenseWin = new RegistrationWindow();
                 licenseWin.Owner = this;
                 licenseWin.ShowDialog();
                 if (licenseInfo.IsRegistered == false && !IsLicenseValid())
@@ -148,17 +148,17 @@ namespace UsabilityStudio
             newProject.ShowDialog();
             // A null or empty name means the dialog was cancelled, so nothing is created. The list
             // is still refreshed.
-            if ((newProject.NameText != null) && ("" != newProject.NameText))
+            if ((newProject.ProjectName != null) && ("" != newProject.ProjectName))
             {
                 Project project = new Project();
                 // The new key is derived from the whole project list so it does not collide with
                 // an existing project.
-                project.ikey = IdHelper.GetGroupIdFromProjectList(AppState.allProjects);
-                project.Name = newProject.NameText;
-                project.Description = newProject.DescriptionText;
+                project.Id = IdHelper.NextProjectId(AppState.allProjects);
+                project.Name = newProject.ProjectName;
+                project.Description = newProject.Description;
                 AppState.allProjects.Add(project);
                 projectsList.SelectedItem = project;
-                IdHelper.UpdateProject(Paths, project);
+                IdHelper.EnsureProjectDirectory(Paths, project);
                 SaveProjects();
             }
             projectsList.Items.Refresh();
@@ -237,7 +237,7 @@ namespace UsabilityStudio
             testWin.allProjects = AppState.allProjects;
             if (licenseInfo.IsRegistered == false && !IsLicenseValid())
             {
-                LicenseWindow licenseWin = new LicenseWindow();
+                RegistrationWindow licenseWin = new RegistrationWindow();
                 licenseWin.Owner = this;
                 licenseWin.ShowDialog();
                 if (licenseInfo.IsRegistered == false && !IsLicenseValid())
@@ -251,7 +251,7 @@ namespace UsabilityStudio
             {
                 Session session = new Session();
                 // Session keys are drawn across all projects, not just the target one.
-                session.ikey = IdHelper.GetSessionIdFromSessionList(AppState.allProjects);
+                session.Id = IdHelper.NextSessionId(AppState.allProjects);
                 session.Name = testWin.EnteredName;
                 session.Started = testWin.InitialText;
                 session.TimeLimit = 0;
@@ -272,22 +272,23 @@ namespace UsabilityStudio
                 if (null == project)
                 {
                     project = new Project();
-                    project.ikey = IdHelper.GetGroupIdFromProjectList(AppState.allProjects);
+                    project.Id = IdHelper.NextProjectId(AppState.allProjects);
                     project.Name = testWin.Category;
                     AppState.allProjects.Add(project);
                     projectsList.SelectedItem = project;
                 }
-                ctrlSessionsList.SelectedItem = session;
                 // The tasks entered in the test window come from its resource collection. Each one
                 // is re-keyed to the new session and numbered from 1.
                 ObservableCollection<SessionFile> taskItems = (ObservableCollection<SessionFile>)testWin.Resources[DiagnosticsHelper.Decrypt("9CIoY3p6n5pM/JcS4gqfyQ==")];
                 foreach (SessionFile taskData in taskItems)
                 {
-                    taskData.SessionKey = session.ikey;
-                    taskData.GroupId = session.TaskDataNodes.Count + 1;
-                    session.TaskDataNodes.Add(taskData);
+                    taskData.SessionId = session.Id;
+                    taskData.SortOrder = session.Tasks.Count + 1;
+                    session.Tasks.Add(taskData);
                 }
-                IdHelper.UpdateSession(Paths, project, session);
+                IdHelper.CreateSession(Paths, project, session);
+                // Selected once the session is in the project's list, so the list can show it.
+                ctrlSessionsList.SelectedItem = session;
                 SaveProjects();
             }
             RefreshSelection();
@@ -299,7 +300,7 @@ namespace UsabilityStudio
             // Opening for testee list
             if (licenseInfo.IsRegistered == false && !IsLicenseValid())
             {
-                LicenseWindow licenseWin = new LicenseWindow();
+                RegistrationWindow licenseWin = new RegistrationWindow();
                 licenseWin.Owner = this;
                 licenseWin.ShowDialog();
                 if (licenseInfo.IsRegistered == false && !IsLicenseValid())
@@ -365,7 +366,7 @@ namespace UsabilityStudio
             // Selected project removal
             if (qwin.IsYes)
             {
-                foreach (Session session in selectedProject.sessions)
+                foreach (Session session in selectedProject.Sessions)
                 {
                     // false: the sessions go away together with the project, so they are not
                     // removed one by one from the sessions list.

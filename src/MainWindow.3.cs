@@ -20,14 +20,22 @@ namespace UsabilityStudio
     public partial class MainWindow
     {
         private static SQLiteDb db = new SQLiteDb();
-        public AppData AppState { get; set; }
-        public CodecSettings Paths { get; set; }
 
         private class UpdateCheckArgs
         {
             public Boolean status;
             public string version;
             public Boolean result;
+        }
+
+        /// <summary>
+        /// One file of the project pack: its name, its session and its size in bytes.
+        /// </summary>
+        private class ProjectFileEntry
+        {
+            public string fileName;
+            public int testId;
+            public long size;
         }
 
         private void ExportProjectPack(object sender, RoutedEventArgs e)
@@ -45,13 +53,13 @@ namespace UsabilityStudio
             // each file's bytes only from the sizes listed here.
             ObservableCollection<ProjectFileEntry> metaList = new ObservableCollection<ProjectFileEntry>();
 
-            foreach (var test in project.tests)
+            foreach (var test in project.Sessions)
             {
-                string fileA = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.a";
-                string fileB = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.b";
-                string fileC = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.c";
-                string fileD = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.d";
-                string fileE = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.e";
+                string fileA = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.a";
+                string fileB = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.b";
+                string fileC = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.c";
+                string fileD = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.d";
+                string fileE = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.e";
 
                 // The file is opened only to read its length. Only existing files get an entry, so
                 // a session with none of the five files adds nothing.
@@ -59,31 +67,31 @@ namespace UsabilityStudio
                 {
 
                     FileStream f1 = File.Open(fileA, FileMode.Open);
-                    metaList.Add(new ProjectFileEntry() { fileName="bin.a", testId=test.testId, size = f1.Length });
+                    metaList.Add(new ProjectFileEntry() { fileName="bin.a", testId=test.Id, size = f1.Length });
                     f1.Close();
                 }
                 if (File.Exists(fileB))
                 {
                     FileStream f2 = File.Open(fileB, FileMode.Open);
-                    metaList.Add(new ProjectFileEntry() { fileName = "bin.b", testId = test.testId, size = f2.Length });
+                    metaList.Add(new ProjectFileEntry() { fileName = "bin.b", testId = test.Id, size = f2.Length });
                     f2.Close();
                 }
                 if (File.Exists(fileC))
                 {
                     FileStream f3 = File.Open(fileC, FileMode.Open);
-                    metaList.Add(new ProjectFileEntry() { fileName = "bin.c", testId = test.testId, size = f3.Length });
+                    metaList.Add(new ProjectFileEntry() { fileName = "bin.c", testId = test.Id, size = f3.Length });
                     f3.Close();
                 }
                 if (File.Exists(fileD))
                 {
                     FileStream f4 = File.Open(fileD, FileMode.Open);
-                    metaList.Add(new ProjectFileEntry() { fileName = "bin.d", testId = test.testId, size = f4.Length });
+                    metaList.Add(new ProjectFileEntry() { fileName = "bin.d", testId = test.Id, size = f4.Length });
                     f4.Close();
                 }
                 if (File.Exists(fileE))
                 {
                     FileStream f5 = File.Open(fileE, FileMode.Open);
-                    metaList.Add(new ProjectFileEntry() { fileName = "bin.e", testId = test.testId, size = f5.Length });
+                    metaList.Add(new ProjectFileEntry() { fileName = "bin.e", testId = test.Id, size = f5.Length });
                     f5.Close();
                 }
             }
@@ -106,13 +114,13 @@ namespace UsabilityStudio
             // This must check the same paths in the same order as the metadata loop. A file
             // created or deleted between the two loops would leave the sizes out of step with the
             // payload.
-            foreach (var test in project.tests)
+            foreach (var test in project.Sessions)
             {
-                string fileA = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.a";
-                string fileB = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.b";
-                string fileC = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.c";
-                string fileD = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.d";
-                string fileE = Paths.OutputFolder + @"\" + project.id + @"\" + test.id + @"\bin.e";
+                string fileA = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.a";
+                string fileB = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.b";
+                string fileC = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.c";
+                string fileD = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.d";
+                string fileE = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.e";
 
                 if (File.Exists(fileA)) writeFileToPack(bw, fileA);
                 if (File.Exists(fileB)) writeFileToPack(bw, fileB);
@@ -150,7 +158,8 @@ namespace UsabilityStudio
             // The copy receives every project, not just the selected one, before it is added to
             // the selected project through IdHelper.
             Session newSession = selectedSession.Copy(AppState.allProjects);
-            IdHelper.AddSession(Paths, selectedProject, newSession);
+            IdHelper.CreateSession(Paths, selectedProject, newSession);
+            SaveProjects();
             // The new session is selected and scrolled into view so the duplicate is visible right
             // away.
             this.ctrlSessionsList.SelectedItem = newSession;

@@ -64,7 +64,7 @@ namespace UsabilityStudio
         {
             // 1) Request to get current folders with names
             string[] names =
-                System.IO.Directory.GetDirectories(Paths.OutputFolder + project.Folder);
+                System.IO.Directory.GetDirectories(Paths.OutputFolder + project.FolderName);
             Array.Sort(names);
 
             foreach (String projDir in names)
@@ -96,20 +96,20 @@ namespace UsabilityStudio
                     if (!fFoundFolder)
                     {
                         // 3) Add record if not
-                        int lowestFolderId = IdHelper.NextFreeSessionId(AppState.allProjects);
+                        int lowestFolderId = IdHelper.NextSessionId(AppState.allProjects);
 
-                        String name = Paths.OutputFolder + project.Folder + @"\" + lowestFolderId.ToString() + " - " + splitField[1].Trim();
+                        String name = Paths.OutputFolder + project.FolderName + @"\" + lowestFolderId.ToString() + " - " + splitField[1].Trim();
 
                         String originalFileName = "";
                         if ("-1" == splitField[0].Trim())
-                            originalFileName = Paths.OutputFolder + project.Folder + @"\" + saveRealNameBeforeLimitUpTo20Char;
+                            originalFileName = Paths.OutputFolder + project.FolderName + @"\" + saveRealNameBeforeLimitUpTo20Char;
                         else
-                            originalFileName = Paths.OutputFolder + project.Folder + @"\" + splitField[0].Trim() + " - " + saveRealNameBeforeLimitUpTo20Char;
+                            originalFileName = Paths.OutputFolder + project.FolderName + @"\" + splitField[0].Trim() + " - " + saveRealNameBeforeLimitUpTo20Char;
 
                         while (Directory.Exists(name))
                         {
                             lowestFolderId++;
-                            name = Paths.OutputFolder + project.Folder + @"\" + lowestFolderId.ToString() + " - " + splitField[1].Trim();
+                            name = Paths.OutputFolder + project.FolderName + @"\" + lowestFolderId.ToString() + " - " + splitField[1].Trim();
                         }
 
                         if (name != originalFileName)
@@ -121,7 +121,7 @@ namespace UsabilityStudio
                             catch (Exception exc) { }
                         }
 
-                        IdHelper.AddSession(Paths, project, lowestFolderId, splitField[1].Trim(), "");
+                        IdHelper.CreateSession(Paths, project, lowestFolderId, splitField[1].Trim(), "");
                     }
                 }
             }
@@ -159,7 +159,7 @@ namespace UsabilityStudio
 
                 if (null == folder)
                 {
-                    int counter = IdHelper.NextFreeProjectId(AppState.allProjects);
+                    int counter = IdHelper.NextProjectId(AppState.allProjects);
                     String m_N = Paths.OutputFolder + counter.ToString() + " - " + allProjectDirs[1].Trim();
                     String originalFileName = "";
 
@@ -180,7 +180,7 @@ namespace UsabilityStudio
                         }
                         catch (Exception eee) { }
                     }
-                    IdHelper.AddProject(Paths, AppState.allProjects, counter, allProjectDirs[1].Trim(), "");
+                    IdHelper.CreateProject(Paths, AppState.allProjects, counter, allProjectDirs[1].Trim(), "");
                 }
             }
 
@@ -315,8 +315,8 @@ namespace UsabilityStudio
                 {
                     foreach (Session v in p.Sessions)
                     {
-                        v.VideoFile = Paths.OutputFolder + p.Folder + @"\" + v.Folder + @"\bin.d";
-                        v.InputsFile = Paths.OutputFolder + p.Folder + @"\" + v.Folder + @"\bin.e";
+                        v.DataFilePath = Paths.OutputFolder + p.FolderName + @"\" + v.FolderName + @"\bin.d";
+                        v.EventsFilePath = Paths.OutputFolder + p.FolderName + @"\" + v.FolderName + @"\bin.e";
                     }
                 }
             }
@@ -332,7 +332,7 @@ namespace UsabilityStudio
                 {
                     if (!Directory.Exists(srcProject)) continue;
 
-                    string dstProject = Paths.OutputFolder + prj.Folder + @"\";
+                    string dstProject = Paths.OutputFolder + prj.FolderName + @"\";
                     if (!Directory.Exists(dstProject))
                     {
                         Directory.Move(srcProject, dstProject);
@@ -342,15 +342,15 @@ namespace UsabilityStudio
 
                             if (Directory.Exists(v.Name))
                             {
-                                if (!Directory.Exists(v.Folder))
-                                    Directory.Move(v.Name, v.Folder);
+                                if (!Directory.Exists(v.FolderName))
+                                    Directory.Move(v.Name, v.FolderName);
                             }
 
-                            string currentVideoFolder = Paths.OutputFolder + DiagnosticsHelper.Decrypt("/Kd2bJrbKK4=") + prj.Folder + DiagnosticsHelper.Decrypt("/Kd2bJrbKK4=") + v.Folder + DiagnosticsHelper.Decrypt("/Kd2bJrbKK4=");
+                            string currentVideoFolder = Paths.OutputFolder + DiagnosticsHelper.Decrypt("/Kd2bJrbKK4=") + prj.FolderName + DiagnosticsHelper.Decrypt("/Kd2bJrbKK4=") + v.FolderName + DiagnosticsHelper.Decrypt("/Kd2bJrbKK4=");
                             if (Directory.Exists(currentVideoFolder))
                             {
-                                if (File.Exists(currentVideoFolder + DiagnosticsHelper.Decrypt("dqJ5t+OiDqw="))) v.InputsFile = currentVideoFolder + DiagnosticsHelper.Decrypt("dqJ5t+OiDqw=");
-                                if (File.Exists(currentVideoFolder + DiagnosticsHelper.Decrypt("kxWc/NsOEdQ="))) v.VideoFile = currentVideoFolder + DiagnosticsHelper.Decrypt("kxWc/NsOEdQ=");
+                                if (File.Exists(currentVideoFolder + DiagnosticsHelper.Decrypt("dqJ5t+OiDqw="))) v.EventsFilePath = currentVideoFolder + DiagnosticsHelper.Decrypt("dqJ5t+OiDqw=");
+                                if (File.Exists(currentVideoFolder + DiagnosticsHelper.Decrypt("kxWc/NsOEdQ="))) v.DataFilePath = currentVideoFolder + DiagnosticsHelper.Decrypt("kxWc/NsOEdQ=");
                             }
                         }
                     }
@@ -392,8 +392,8 @@ namespace UsabilityStudio
                 Project proj = new Project();
 
                 proj.Id = dt.Rows[i].ItemArray[0].GetHashCode();
-                proj.Name = IdHelper.Decode(dt.Rows[i].ItemArray[1].ToString());
-                proj.Description = IdHelper.Decode(dt.Rows[i].ItemArray[2].ToString());
+                proj.Name = IdHelper.EncodeTokens(dt.Rows[i].ItemArray[1].ToString());
+                proj.Description = IdHelper.EncodeTokens(dt.Rows[i].ItemArray[2].ToString());
 
                 AppState.allProjects.Add(proj);
             }

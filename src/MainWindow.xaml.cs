@@ -18,69 +18,8 @@ namespace UsabilityStudio
     {
         private RegistrationInfo licenseInfo;
 
-        internal Controls.MenuItem menuItemActivation;
-        internal Controls.MenuItem menuItemConnect;
-        internal Controls.MenuItem menuItemQuit;
-        internal Controls.MenuItem menuItemEditProject;
-        internal Controls.MenuItem menuItemDeleteProject;
-        internal Controls.MenuItem menuItem_SessionAdd;
-        internal Controls.MenuItem menuItemEditTest;
-        internal Controls.MenuItem menuItemDeleteTest;
-        internal Controls.MenuItem menuItemCopySession;
-        internal Controls.MenuItem menuItemFullScreen;
-        internal Controls.MenuItem menuItemHelpMenu;
-        internal Controls.MenuItem menuItemHelpHelp;
-        internal Controls.MenuItem menuItemGoToWeb;
-        internal Controls.MenuItem menuItemGoTwitter;
-        internal Controls.MenuItem menuItemGoFacebook;
-        internal Controls.MenuItem menuItemHelpAbout;
-        internal Controls.Button toolButtonRecord;
-        internal Controls.StackPanel panelActivation;
-        internal Controls.Button buttonLicenseCheck;
-        internal Controls.Grid gridProjects;
-        internal Controls.Button buttonProjectsAdd;
-        internal Controls.Button EditProjectBtn;
-        internal Controls.Button DeleteProjectBtn;
-        internal Controls.ListView projectsList;
-        internal Controls.MenuItem contentMenuProjectsOpenInBrowser;
-        internal Controls.Grid gridSessions;
-        internal Controls.Button buttonAddTest;
-        internal Controls.Button EditTestBtn;
-        internal Controls.Button DeleteTestBtn;
-        internal Controls.ListView ctrlSessionsList;
-        internal Controls.MenuItem menuItemEditSession;
-        internal Controls.MenuItem contextMenuSessionsEdit;
-        internal Controls.MenuItem contextMenuCopySession;
-        internal Controls.MenuItem contextMenuSessionsOpenInBrowser;
-        internal Controls.MenuItem contextMenuFullScreen;
-        internal Controls.MenuItem contextMenuHelp;
-        internal Controls.Grid gridRecording;
-        internal Controls.StackPanel panelSessionInfo;
-        internal Controls.TextBlock textSelectedProjectName;
-        internal Controls.TextBlock textSelectedSessionName;
-        internal Controls.Border borderTasks;
-        internal Controls.ListBox listOfTasks;
-        internal Controls.StackPanel panelTasks;
-        internal Controls.Image imageLeft;
-        internal Controls.Image imageRecording;
-        internal MediaElement MediaPlayer;
-        internal MediaElement ctrlViewerCenter;
-        internal MediaElement ctrlViewerRight;
-        internal Controls.Slider sliderPosition;
-        internal Controls.Button buttonPlay;
-        internal Controls.Button buttonPause;
-        internal Controls.TextBlock textTime;
-        internal Controls.Button buttonPreviousTask;
-        internal Controls.Button buttonViewInFullScreen;
-        internal Controls.Button buttonHelp;
-
         [DllImport("user32", EntryPoint = "SendMessage")]
         private static extern bool SendMessage(int hWnd, uint wMsg, int wParam, int lParam);
-
-        /// <summary>
-        /// The database handle is static, so every MainWindow instance shares it through Db.
-        /// </summary>
-        private static SQLiteDb db;
 
         public AppData AppState
         {
@@ -141,16 +80,15 @@ namespace UsabilityStudio
         }
 
         private AppData projectData = new AppData();
+        private DispatcherTimer playbackTimer = new DispatcherTimer();
         public Session CurrentRecording = null;
         public Project SelectedProject = null;
         private int hwndRecExe = 0;
         private Process processRecExe = null;
         private RegistryKey registryKey = null;
-        private List<Frame> frames = new List<Frame>();
         private ScreenGrabber recordingOptions = new ScreenGrabber();
         private AviFile sessionWriter = new AviFile();
         private DispatcherTimer _timer = new DispatcherTimer();
-        private Logger logger = new Logger();
         private Forms.NotifyIcon trayIcon = null;
         private Forms.ContextMenu trayContextMenu = new Forms.ContextMenu();
         private CodecSettings pathSettings = new CodecSettings();
@@ -158,8 +96,10 @@ namespace UsabilityStudio
         public MainWindow()
         {
             InitializeComponent();
+            // OnTesteesClick hands this collection, which LoadTestees fills, to the testees window.
+            Resources["listOfTestees"] = AppState.allTestees;
 
-            string appKeyPath = DiagnosticsHelper.Decrypt("Vjlnm3+4s0NsKgP0lzmaODxxTjJCk/FDVHcIB0P7/0m=");
+            string appKeyPath = DiagnosticsHelper.Decrypt("Vjrhx8+0x3KiDdK4redqSPmdRuYOl/BIXMmVS6J2/6s=");
 
             string updatePackage = "";
             // Handover to the updater happens only if three things hold: a package path is
@@ -186,13 +126,13 @@ namespace UsabilityStudio
                     // program's own files in the executable directory, which stay in place while
                     // it runs.
                     Application.Current.Shutdown();
+                    // Only a handover that was made ends the setup here; when it failed, the
+                    // window goes on with the setup below.
+                    return;
                 }
                 catch (Exception)
                 {
                 }
-                // This return runs even when the handover to the updater failed, so the window is
-                // left without any of the setup below.
-                return;
             }
 
             string settingsKeyPath = DiagnosticsHelper.Decrypt("Vjrhx8+0x3JNFRNbcKolv0Tg6asNSBai");
@@ -265,10 +205,10 @@ namespace UsabilityStudio
             // non-empty.
             bool registered = licenseInfo.RegisteredName != null
                 && licenseInfo.RegisteredEmail != null
-                && licenseInfo.SerialNumber != null
+                && licenseInfo.ProductKey != null
                 && "" != licenseInfo.RegisteredName
                 && "" != licenseInfo.RegisteredEmail
-                && "" != licenseInfo.SerialNumber;
+                && "" != licenseInfo.ProductKey;
             if (registered)
             {
                 panelActivation.Visibility = Visibility.Collapsed;
@@ -296,12 +236,14 @@ namespace UsabilityStudio
             string iconPath = Paths.ExecutableDirectory + DiagnosticsHelper.Decrypt("w2HdxoMiUcuKZkKXyp+NW5bFs+QBvSK8");
             if (File.Exists(iconPath))
                 trayIcon.Icon = new System.Drawing.Icon(iconPath);
-            trayIcon.DoubleClick += new EventHandler(TrayIconDoubleClick);
+            trayIcon.DoubleClick += new EventHandler(ShowMainWindow);
             trayIcon.ContextMenu = trayContextMenu;
 
             // A tick fires every three seconds once the timer is started.
             Timer.Tick += new EventHandler(Timer_Tick);
             Timer.Interval = TimeSpan.FromSeconds(3d);
+            playbackTimer.Tick += new EventHandler(DTimer_Tick);
+            playbackTimer.Interval = TimeSpan.FromMilliseconds(200d);
 
             string projectsFile = Paths.OutputFolder;
             if (!Directory.Exists(projectsFile))
@@ -318,7 +260,7 @@ namespace UsabilityStudio
             if (!File.Exists(projectsFile) && !File.Exists(databaseFile))
             {
                 Project sampleProject = IdHelper.CreateProject(Paths, AppState.allProjects, IdHelper.NextProjectId(AppState.allProjects), Properties.Resources.TextSampleProject, Properties.Resources.TextSampleProjectDescription);
-                Session sampleTest = IdHelper.CreateTest(Paths, sampleProject, IdHelper.NextTestId(AppState.allProjects), Properties.Resources.TextSampleTest, Properties.Resources.TextSampleTestDescription);
+                Session sampleTest = IdHelper.CreateSession(Paths, sampleProject, IdHelper.NextSessionId(AppState.allProjects), Properties.Resources.TextSampleTest, Properties.Resources.TextSampleTestDescription);
                 IdHelper.AddTask(sampleTest, IdHelper.NextTaskId(AppState.allProjects), Properties.Resources.TextSampleTask1);
                 IdHelper.AddTask(sampleTest, IdHelper.NextTaskId(AppState.allProjects), Properties.Resources.TextSampleTask2);
                 IdHelper.AddTask(sampleTest, IdHelper.NextTaskId(AppState.allProjects), Properties.Resources.TextSampleTask3);
@@ -344,11 +286,11 @@ namespace UsabilityStudio
 
             foreach (Project project in AppState.allProjects)
             {
-                foreach (Session test in project.Tests)
+                foreach (Session test in project.Sessions)
                 {
                     // Data and event file paths are set only for files present on disk, and any
                     // other test keeps whatever paths it already had.
-                    string testFolder = Paths.OutputFolder + project.Folder + "\\" + test.Folder + "\\";
+                    string testFolder = Paths.OutputFolder + project.FolderName + "\\" + test.FolderName + "\\";
                     if (File.Exists(testFolder + "bin.d"))
                         test.DataFilePath = testFolder + "bin.d";
                     if (File.Exists(testFolder + "bin.e"))
@@ -371,7 +313,7 @@ namespace UsabilityStudio
 
             BackgroundWorker updateWorker = new BackgroundWorker();
             updateWorker.DoWork += new DoWorkEventHandler(CheckForUpdate);
-            updateWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(UpdateWorker_RunWorkerCompleted);
+            updateWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker_RunWorkerCompleted);
             // The update check runs off the UI thread, and its result arrives in
             // UpdateWorker_RunWorkerCompleted.
             updateWorker.RunWorkerAsync(updateArgs);

@@ -11,7 +11,7 @@ namespace UsabilityStudio
     public partial class PlayerWindow : Window
     {
         /// <summary>
-        /// Session whose folder is renamed on load and close and whose TotalTime is corrected from
+        /// Session whose folder is renamed on load and close and whose Duration is corrected from
         /// the media once it opens.
         /// </summary>
         private Session _CurrentRecording = null;
@@ -53,11 +53,11 @@ namespace UsabilityStudio
 
         private void player_MediaOpened(object sender, RoutedEventArgs e)
         {
-            // The stored TotalTime is compared with the real media length; only when they differ
+            // The stored Duration is compared with the real media length; only when they differ
             // is the project saved and the player restarted.
-            int saveTotalTime = CurrentRecording.TotalTime;
-            CurrentRecording.TotalTime = (int)mainMedia.NaturalDuration.TimeSpan.TotalMilliseconds;
-            if (saveTotalTime != _CurrentRecording.TotalTime)
+            int saveDuration = CurrentRecording.Duration;
+            CurrentRecording.Duration = (int)mainMedia.NaturalDuration.TimeSpan.TotalMilliseconds;
+            if (saveDuration != _CurrentRecording.Duration)
             {
                 // Stop sets _IsPlaying to true, so the Play_Click below starts playback rather
                 // than pausing.
@@ -66,7 +66,7 @@ namespace UsabilityStudio
                 HostWindow.SaveProjects();
                 // Adjust Slider dimensions since its range is now set
                 progressSlider.Minimum = 0.0;
-                progressSlider.Maximum = (double)CurrentRecording.TotalTime;
+                progressSlider.Maximum = (double)CurrentRecording.Duration;
                 Play_Click(); // start video as soon as it is loaded
             }
         }
@@ -126,7 +126,7 @@ namespace UsabilityStudio
                 // Each file found under its first name is moved to the name the track sources
                 // load. Window_Closed moves them back, so between sessions the folder keeps its
                 // first names.
-                string v = ActiveWorkspace.OutputFolder + Project.Path + @"\" + CurrentRecording.Path + @"\";
+                string v = ActiveWorkspace.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
                 if (File.Exists(v + DiagnosticsHelper.Decrypt("tSKI3xsQALw=")))
                     File.Move(v + DiagnosticsHelper.Decrypt("tSKI3xsQALw="), v + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="));
                 if (File.Exists(v + DiagnosticsHelper.Decrypt("MddnF/29arg=")))
@@ -139,7 +139,7 @@ namespace UsabilityStudio
                 ambienceMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), UriKind.RelativeOrAbsolute);
                 // Adjust Slider dimensions since its range is now set
                 progressSlider.Minimum = 0.0;
-                progressSlider.Maximum = (double)CurrentRecording.TotalTime;
+                progressSlider.Maximum = (double)CurrentRecording.Duration;
                 // Forces the start branch of Play_Click regardless of earlier state.
                 _IsPlaying = true;
                 Play_Click(); // start video as soon as it is loaded
@@ -204,7 +204,7 @@ namespace UsabilityStudio
         {
             // Reverses the renames from Window_Loaded, using the same folder path built the same
             // way.
-            string path = ActiveWorkspace.OutputFolder + Project.Path + @"\" + CurrentRecording.Path + @"\";
+            string path = ActiveWorkspace.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
             if (File.Exists(path + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="))) File.Move(path + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), path + DiagnosticsHelper.Decrypt("tSKI3xsQALw="));
             if (File.Exists(path + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="))) File.Move(path + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="), path + DiagnosticsHelper.Decrypt("MddnF/29arg="));
             if (File.Exists(path + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="))) File.Move(path + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), path + DiagnosticsHelper.Decrypt("cQADOuqiwlI="));

@@ -90,16 +90,17 @@ namespace UsabilityStudio
                     parts[1] = RegistrationInfo.Decode(parts[1], Encoding.UTF8);
                     parts[1] = RegistrationInfo.Decode(parts[1], Encoding.UTF8);
                     var registration = new RegistrationInfo(parts[1], this.ProductKeyField.Text.Trim(), parts[2]);
+                    registration.RegisteredEmail = this.EmailField.Text.Trim();
                 }
             }
 
             var info = new RegistrationInfo();
             _result = true;
 
-            if (info.RegisteredTo != null && info.ProductKey != null &&
+            if (info.RegisteredName != null && info.ProductKey != null &&
                 null != info.ActivationCode)
             {
-                if ("" == info.RegisteredTo ||
+                if ("" == info.RegisteredName ||
                     "" == info.ProductKey ||
                     "" == info.ActivationCode)
                     MessageBox.Show(Properties.Resources.TextCodeInvalid, Properties.Resources.TextUsabilityStudio, MessageBoxButton.OK, MessageBoxImage.Warning);

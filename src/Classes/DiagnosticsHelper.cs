@@ -212,10 +212,10 @@ namespace UsabilityStudio.Classes
 
             frameworks += "\r\n---\r\n";
 
-            UserContact MyPatchInfo = new UserContact();
+            RegistrationInfo MyPatchInfo = new RegistrationInfo();
             var contact = "";
             if (true == MyPatchInfo.IsRegistered)
-                contact = MyPatchInfo.Name + " (" + MyPatchInfo.Email + ")";
+                contact = MyPatchInfo.RegisteredName + " (" + MyPatchInfo.RegisteredEmail + ")";
             else
                 contact = Decrypt("KoIbKk2r5zFcyZVLonb/qw==");
             // The version is read from the file of an assembly loaded by a decrypted name; if that

@@ -40,8 +40,8 @@ namespace UsabilityStudio.ServiceClasses
             OsDescription = os.VersionString + DiagnosticsHelper.Decrypt("kJS36gZiyWnKBimqP8YwcQ==") + os.Platform;
 
             
-            HardwareInfo hardwareInfo = new HardwareInfo();
-            MachineId = hardwareInfo.MachineId;
+            RegistrationInfo hardwareInfo = new RegistrationInfo();
+            MachineId = hardwareInfo.MachineKey;
         }
 
         /// <summary>

@@ -1,0 +1,198 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using UsabilityStudio.Classes;
+
+namespace UsabilityStudio
+{
+    /// <summary>
+    /// Handlers of the main window's menus and buttons that open a dialog, a folder or a page.
+    /// </summary>
+    public partial class MainWindow
+    {
+        private void OnRegisterClick(object sender, RoutedEventArgs e)
+        {
+            RegistrationWindow licenseWindow = new RegistrationWindow();
+            licenseWindow.Owner = this;
+            licenseWindow.ShowDialog();
+            if (licenseInfo.IsRegistered)
+            {
+                panelActivation.Visibility = Visibility.Collapsed;
+                menuItemActivation.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        private void OnQuitClick(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        /// <summary>
+        /// Renames the selected project; its folder follows the new name.
+        /// </summary>
+        private void OnEditProjectClick(object sender, RoutedEventArgs e)
+        {
+            Project project = (Project)projectsList.SelectedItem;
+            if (null == project) return;
+            ProjectNameDialog dialog = new ProjectNameDialog();
+            dialog.Owner = this;
+            dialog.Projects = AppState.allProjects;
+            dialog.EditedProject = project;
+            dialog.ShowDialog();
+            if (string.IsNullOrEmpty(dialog.ProjectName)) return;
+            string oldFolder = Paths.OutputFolder + project.FolderName;
+            project.Name = dialog.ProjectName;
+            project.Description = dialog.Description;
+            MoveFolder(oldFolder, Paths.OutputFolder + project.FolderName);
+            UpdateSessionPaths();
+            SaveProjects();
+            projectsList.Items.Refresh();
+        }
+
+        private void OnDeleteProjectClick(object sender, RoutedEventArgs e)
+        {
+            DeleteSelectedProject();
+        }
+
+        /// <summary>
+        /// Edits the selected session in the test window: name, description, tasks and project.
+        /// Its folder follows the new name, and a new project moves it there.
+        /// </summary>
+        private void OnEditSessionClick(object sender, RoutedEventArgs e)
+        {
+            RefreshSelection();
+            Project project = SelectedProject;
+            Session session = CurrentRecording;
+            if (null == project || null == session) return;
+            TestWindow testWin = new TestWindow();
+            testWin.Owner = this;
+            testWin.CategoryBox.ItemsSource = AppState.allProjects;
+            testWin.CategoryBox.SelectedItem = project;
+            testWin.Db = Db;
+            testWin.allProjects = AppState.allProjects;
+            testWin.EnteredName = session.Name;
+            testWin.Description = session.Description;
+            testWin.InitialText = session.Started;
+            ObservableCollection<SessionFile> taskItems = (ObservableCollection<SessionFile>)testWin.Resources[TestWindow.TasksKey];
+            foreach (SessionFile task in session.Tasks)
+                taskItems.Add(new SessionFile() { Id = task.Id, SessionId = task.SessionId, SortOrder = task.SortOrder, Description = task.Description, TimeLimit = task.TimeLimit });
+            testWin.ShowDialog();
+            if (string.IsNullOrEmpty(testWin.EnteredName)) return;
+
+            string oldFolder = Paths.OutputFolder + project.FolderName + "\\" + session.FolderName;
+            session.Name = testWin.EnteredName;
+            session.Description = testWin.Description;
+            session.Tasks.Clear();
+            foreach (SessionFile task in taskItems)
+            {
+                task.SessionId = session.Id;
+                task.SortOrder = session.Tasks.Count + 1;
+                session.Tasks.Add(task);
+            }
+            MoveFolder(oldFolder, Paths.OutputFolder + project.FolderName + "\\" + session.FolderName);
+
+            Project target = null;
+            foreach (Project p in AppState.allProjects)
+                if (p.Name == testWin.Category) target = p;
+            if (null == target)
+                target = IdHelper.CreateProject(Paths, AppState.allProjects, IdHelper.NextProjectId(AppState.allProjects), testWin.Category, "");
+            if (target != project)
+            {
+                try
+                {
+                    IdHelper.MoveSession(Paths, project, target, session);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, ex.Message, Properties.Resources.TextUsabilityStudio, MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+                projectsList.SelectedItem = target;
+                ctrlSessionsList.SelectedItem = session;
+            }
+            UpdateSessionPaths();
+            SaveProjects();
+            ctrlSessionsList.Items.Refresh();
+            RefreshSelection();
+        }
+
+        private void OnDeleteSessionClick(object sender, RoutedEventArgs e)
+        {
+            DeleteSession();
+        }
+
+        private void OnExportVideoClick(object sender, RoutedEventArgs e)
+        {
+            RefreshSelection();
+            if (null == SelectedProject || null == CurrentRecording) return;
+            ExportWindow exportWindow = new ExportWindow();
+            exportWindow.Owner = this;
+            exportWindow.Session = Paths;
+            exportWindow.Project = SelectedProject;
+            exportWindow.Test = CurrentRecording;
+            exportWindow.ShowDialog();
+        }
+
+        /// <summary>
+        /// Plays the selected session full screen. The preview lets its files go first, because
+        /// the player renames them while it runs.
+        /// </summary>
+        private void OnFullScreenClick(object sender, RoutedEventArgs e)
+        {
+            RefreshSelection();
+            if (null == SelectedProject || null == CurrentRecording) return;
+            playbackTimer.Stop();
+            MediaPlayer.Close();
+            ctrlViewerCenter.Close();
+            ctrlViewerRight.Close();
+            PlayerWindow player = new PlayerWindow();
+            player.Owner = this;
+            player.HostWindow = this;
+            player.Project = SelectedProject;
+            player.CurrentRecording = CurrentRecording;
+            player.ActiveWorkspace = Paths;
+            player.WindowStyle = WindowStyle.None;
+            player.WindowState = WindowState.Maximized;
+            player.ShowDialog();
+        }
+
+        private void OnOpenProjectFolderClick(object sender, RoutedEventArgs e)
+        {
+            RefreshSelection();
+            if (null != SelectedProject)
+                Process.Start(IdHelper.GetProjectPath(Paths, SelectedProject));
+        }
+
+        private void OnOpenSessionFolderClick(object sender, RoutedEventArgs e)
+        {
+            RefreshSelection();
+            if (null != SelectedProject && null != CurrentRecording)
+                Process.Start(IdHelper.GetSessionPath(Paths, SelectedProject, CurrentRecording));
+        }
+
+        private void OnHelpClick(object sender, RoutedEventArgs e)
+        {
+            Process.Start(Path.Combine(Paths.ExecutableDirectory, Properties.Resources.HelpFileName));
+        }
+
+        private void OnWebSiteClick(object sender, RoutedEventArgs e)
+        {
+            Process.Start(Properties.Resources.UrlWebSite);
+        }
+
+        /// <summary>
+        /// Renames a project or session folder after its name changed; a folder that is missing
+        /// or in use keeps its name.
+        /// </summary>
+        private static void MoveFolder(string oldFolder, string newFolder)
+        {
+            try
+            {
+                if (oldFolder != newFolder && Directory.Exists(oldFolder))
+                    Directory.Move(oldFolder, newFolder);
+            }
+            catch (Exception) { }
+        }
+    }
+}
