@@ -275,7 +275,6 @@ namespace UsabilityStudio
                     project.Id = IdHelper.NextProjectId(AppState.allProjects);
                     project.Name = testWin.Category;
                     AppState.allProjects.Add(project);
-                    projectsList.SelectedItem = project;
                 }
                 // The tasks entered in the test window come from its resource collection. Each one
                 // is re-keyed to the new session and numbered from 1.
@@ -287,7 +286,9 @@ namespace UsabilityStudio
                     session.Tasks.Add(taskData);
                 }
                 IdHelper.CreateSession(Paths, project, session);
-                // Selected once the session is in the project's list, so the list can show it.
+                // Selected once the session is in its project's list, with that project selected, so
+                // the sessions list shows it.
+                projectsList.SelectedItem = project;
                 ctrlSessionsList.SelectedItem = session;
                 SaveProjects();
             }
