@@ -43,6 +43,7 @@ namespace UsabilityStudio
             dialog.ShowDialog();
             if (string.IsNullOrEmpty(dialog.ProjectName)) return;
             string oldFolder = Paths.OutputFolder + project.FolderName;
+            ClosePreview();
             project.Name = dialog.ProjectName;
             project.Description = dialog.Description;
             MoveFolder(oldFolder, Paths.OutputFolder + project.FolderName);
@@ -74,7 +75,6 @@ namespace UsabilityStudio
             testWin.allProjects = AppState.allProjects;
             testWin.EnteredName = session.Name;
             testWin.Description = session.Description;
-            testWin.InitialText = session.Started;
             ObservableCollection<SessionFile> taskItems = (ObservableCollection<SessionFile>)testWin.Resources[TestWindow.TasksKey];
             foreach (SessionFile task in session.Tasks)
                 taskItems.Add(new SessionFile() { Id = task.Id, SessionId = task.SessionId, SortOrder = task.SortOrder, Description = task.Description, TimeLimit = task.TimeLimit });
@@ -82,6 +82,7 @@ namespace UsabilityStudio
             if (string.IsNullOrEmpty(testWin.EnteredName)) return;
 
             string oldFolder = Paths.OutputFolder + project.FolderName + "\\" + session.FolderName;
+            ClosePreview();
             session.Name = testWin.EnteredName;
             session.Description = testWin.Description;
             session.Tasks.Clear();
@@ -142,10 +143,7 @@ namespace UsabilityStudio
         {
             RefreshSelection();
             if (null == SelectedProject || null == CurrentRecording) return;
-            playbackTimer.Stop();
-            MediaPlayer.Close();
-            ctrlViewerCenter.Close();
-            ctrlViewerRight.Close();
+            ClosePreview();
             PlayerWindow player = new PlayerWindow();
             player.Owner = this;
             player.HostWindow = this;

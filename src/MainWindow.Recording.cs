@@ -94,6 +94,17 @@ namespace UsabilityStudio
             UpdateTimeLabel();
         }
 
+        /// <summary>
+        /// Lets the preview's files go, so that they can be renamed or moved.
+        /// </summary>
+        private void ClosePreview()
+        {
+            playbackTimer.Stop();
+            MediaPlayer.Close();
+            ctrlViewerCenter.Close();
+            ctrlViewerRight.Close();
+        }
+
         private void OnPlayClick(object sender, RoutedEventArgs e)
         {
             MediaPlayer.Play();
