@@ -192,9 +192,10 @@ namespace UsabilityStudio
         /// </summary>
         public void Close()
         {
-            if (null != openStream && IntPtr.Zero != openStream.Handle)
-                CloseStream(openStream);
+            // Cleared first, so CloseStream releases only the stream and does not come back here.
+            AviStream reading = openStream;
             openStream = null;
+            if (null != reading) CloseStream(reading);
             if (IntPtr.Zero != compressed) AVIStreamRelease(compressed);
             if (IntPtr.Zero != stream) AVIStreamRelease(stream);
             if (IntPtr.Zero != file) AVIFileRelease(file);

@@ -17,6 +17,15 @@ namespace UsabilityStudio
     /// </summary>
     public static class IdHelper
     {
+        /// <summary>
+        /// "&lt;Id&gt; - &lt;Name&gt;", the name cut to 20 characters and trimmed: the folder name
+        /// of a project or session, as RenameAllProjects and RenameProjectFolders build and match it.
+        /// </summary>
+        public static string FolderName(int id, string name)
+        {
+            return id + " - " + (20 < name.Length ? name.Substring(0, 20) : name).Trim();
+        }
+
         public static string DecodeTokens(string text)
         {
             // A null text gives an empty string, so callers never receive null.

@@ -41,9 +41,7 @@ namespace UsabilityStudio
             Show();
             RefreshSelection();
             if (null == SelectedProject || null == CurrentRecording) return;
-            string folder = IdHelper.GetSessionPath(Paths, SelectedProject, CurrentRecording);
-            CurrentRecording.DataFilePath = folder + "bin.d";
-            CurrentRecording.EventsFilePath = folder + "bin.e";
+            UpdateSessionPaths();
             SaveProjects();
             ctrlSessionsList.Items.Refresh();
             UpdateMenuState();

@@ -15,6 +15,14 @@ namespace UsabilityStudio
     /// </summary>
     public class RegistrationInfo
     {
+        /// <summary>
+        /// The registry key (under the current user) the licence code reads the trial key from.
+        /// </summary>
+        private static string KeyPath
+        {
+            get { return DiagnosticsHelper.Decrypt("Vjrhx8+0x3KiDdK4redqSPmdRuYOl/BIXMmVS6J2/6s="); }
+        }
+
         public RegistrationInfo()
         {
         }
@@ -76,7 +84,7 @@ namespace UsabilityStudio
         /// </summary>
         public void Clear()
         {
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(DiagnosticsHelper.Decrypt("Vjrhx8+0x3KiDdK4redqSPmdRuYOl/BIXMmVS6J2/6s="), true);
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath, true);
             if (null == key) return;
             key.DeleteValue("RegisteredName", false);
             key.DeleteValue("RegisteredEmail", false);
@@ -90,13 +98,7 @@ namespace UsabilityStudio
         /// </summary>
         public string GenerateKey(string seed)
         {
-            using (MD5 md5 = MD5.Create())
-            {
-                StringBuilder key = new StringBuilder();
-                foreach (byte value in md5.ComputeHash(Encoding.UTF8.GetBytes(seed)))
-                    key.Append(value.ToString("x2"));
-                return key.ToString();
-            }
+            return Md5Hex(Encoding.UTF8.GetBytes(seed), "x2");
         }
 
         /// <summary>
@@ -113,13 +115,7 @@ namespace UsabilityStudio
         /// </summary>
         public static string EncodeHardwareId(string hardwareId, Encoding encoding)
         {
-            using (MD5 md5 = MD5.Create())
-            {
-                StringBuilder id = new StringBuilder();
-                foreach (byte value in md5.ComputeHash(encoding.GetBytes(hardwareId)))
-                    id.Append(value.ToString("X2"));
-                return id.ToString();
-            }
+            return Md5Hex(encoding.GetBytes(hardwareId), "X2");
         }
 
         /// <summary>
@@ -138,6 +134,20 @@ namespace UsabilityStudio
             return encoding.GetString(Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/')));
         }
 
+        /// <summary>
+        /// The MD5 of the bytes, each byte written with the format ("x2" or "X2").
+        /// </summary>
+        private static string Md5Hex(byte[] data, string format)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                StringBuilder hex = new StringBuilder();
+                foreach (byte value in md5.ComputeHash(data))
+                    hex.Append(value.ToString(format));
+                return hex.ToString();
+            }
+        }
+
         private static string ReadWmi(string wmiClass, string property)
         {
             string value = "";
@@ -151,7 +161,7 @@ namespace UsabilityStudio
 
         private static string Read(string valueName)
         {
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(DiagnosticsHelper.Decrypt("Vjrhx8+0x3KiDdK4redqSPmdRuYOl/BIXMmVS6J2/6s="));
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath);
             if (null == key) return "";
             string value = Convert.ToString(key.GetValue(valueName));
             key.Close();
@@ -160,7 +170,7 @@ namespace UsabilityStudio
 
         private static void Store(string valueName, string value)
         {
-            RegistryKey key = Registry.CurrentUser.CreateSubKey(DiagnosticsHelper.Decrypt("Vjrhx8+0x3KiDdK4redqSPmdRuYOl/BIXMmVS6J2/6s="));
+            RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath);
             key.SetValue(valueName, value ?? "");
             key.Close();
         }

@@ -31,14 +31,10 @@ namespace UsabilityStudio
         public int TimeLimit { get; set; }
         public ObservableCollection<TestTask> logData { get; set; } = new ObservableCollection<TestTask>();
 
-        /// <summary>
-        /// "&lt;Id&gt; - &lt;Name&gt;", the name cut to 20 characters, as RenameProjectFolders
-        /// builds and matches the session folders.
-        /// </summary>
         [JsonIgnore]
         public string FolderName
         {
-            get { return Id + " - " + (20 < Name.Length ? Name.Substring(0, 20) : Name).Trim(); }
+            get { return IdHelper.FolderName(Id, Name); }
         }
 
         /// <summary>
