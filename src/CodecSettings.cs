@@ -53,10 +53,10 @@ namespace UsabilityStudio
         public static extern Int32 ICClose(IntPtr hic);
 
         [System.Runtime.InteropServices.DllImport("MSVFW32.dll", CharSet = CharSet.Ansi)]
-        public static extern Int32 ICGetInfo(IntPtr hic, ICINFO lpicinfo, Int32 cb);
+        public static extern Int32 ICGetInfo(IntPtr hic, [In, Out] ICINFO lpicinfo, Int32 cb);
 
         [System.Runtime.InteropServices.DllImport("MSVFW32.dll", CharSet = CharSet.Ansi)]
-        public static extern bool ICInfo(Int32 fccType, Int32 fccHandler, ICINFO lpicinfo);
+        public static extern bool ICInfo(Int32 fccType, Int32 fccHandler, [In, Out] ICINFO lpicinfo);
 
         public struct CodecInfo
         {

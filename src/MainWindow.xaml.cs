@@ -315,7 +315,7 @@ namespace UsabilityStudio
             updateWorker.DoWork += new DoWorkEventHandler(CheckForUpdate);
             updateWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker_RunWorkerCompleted);
             // The update check runs off the UI thread, and its result arrives in
-            // UpdateWorker_RunWorkerCompleted.
+            // backgroundWorker_RunWorkerCompleted.
             updateWorker.RunWorkerAsync(updateArgs);
         }
     }

@@ -16,7 +16,7 @@ namespace UsabilityStudio.Classes
             using (MD5 md5 = MD5.Create())
             using (TripleDES tripleDes = TripleDES.Create())
             {
-                tripleDes.Key = md5.ComputeHash(Encoding.UTF8.GetBytes("YOUR_STRING_KEY"));
+                tripleDes.Key = md5.ComputeHash(Encoding.UTF8.GetBytes(DiagnosticsHelper.KeyPhrase));
                 tripleDes.Mode = CipherMode.ECB;
                 tripleDes.Padding = PaddingMode.PKCS7;
                 using (ICryptoTransform encryptor = tripleDes.CreateEncryptor())

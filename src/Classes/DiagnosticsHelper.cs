@@ -21,6 +21,11 @@ namespace UsabilityStudio.Classes
     /// </summary>
     public class DiagnosticsHelper
     {
+        /// <summary>
+        /// The key phrase of the program's hidden strings; CryptoHelper encrypts with it too.
+        /// </summary>
+        internal const string KeyPhrase = "YOUR_STRING_KEY";
+
         #region Methods
 
         #region SIP: utils
@@ -37,7 +42,7 @@ namespace UsabilityStudio.Classes
             byte[] keyHash;
 
             byte[] loadbase64string = Convert.FromBase64String(strin);
-            var p = "YOUR_STRING_KEY";
+            var p = KeyPhrase;
 
             var md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
             // MD5 yields 16 bytes, which Triple DES takes as a two-key (K1, K2, K1) key.

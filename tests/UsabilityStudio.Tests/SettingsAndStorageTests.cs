@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Reflection;
 using System.Resources;
 using System.Text;
 using UsabilityStudio.Classes;
@@ -43,6 +44,17 @@ namespace UsabilityStudio.Tests
                 // OnRunClick tells recording from idle by the record button's caption.
                 Assert.Equal("Stop", texts.GetString("ButtonStop"));
                 Assert.Equal("Record", texts.GetString("ButtonStartRecording"));
+            }
+        }
+
+        [Fact]
+        public void CodecLookupCallsGetTheirInfoFilledIn()
+        {
+            // ICINFO is a class: only [In, Out] marshals what ICInfo and ICGetInfo write back.
+            foreach (string name in new string[] { "ICInfo", "ICGetInfo" })
+            {
+                ParameterInfo info = Array.Find(typeof(CodecSettings).GetMethod(name).GetParameters(), p => p.ParameterType == typeof(CodecSettings.ICINFO));
+                Assert.True(info.IsIn && info.IsOut, name);
             }
         }
 
