@@ -47,6 +47,7 @@ namespace UsabilityStudio
                 dialog.ShowDialog();
                 if (true == dialog.IsYes)
                 {
+                    ClosePreview();
                     DeleteTestFiles(project, session, true);
                     if (-1 < selectedIndex)
                     {
@@ -299,6 +300,8 @@ namespace UsabilityStudio
                                 return;
                             }
                         }
+                        // The recorder writes the session's files, which the preview must let go.
+                        ClosePreview();
                         registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("AHkuRMP9X2KiDdK4redqSPmdRuYOl/BIGUckK7/nar0lHg1wL0PYxQ=="), true);
                         // This creates the key on first use. If creation also fails, the registry
                         // handoff is skipped but the recorder is still started.

@@ -367,6 +367,7 @@ namespace UsabilityStudio
             // Selected project removal
             if (qwin.IsYes)
             {
+                ClosePreview();
                 foreach (Session session in selectedProject.Sessions)
                 {
                     // false: the sessions go away together with the project, so they are not

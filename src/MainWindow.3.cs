@@ -44,6 +44,8 @@ namespace UsabilityStudio
 
 
             if (project == null) return;
+            // The pack reads the session files, which the preview must let go.
+            ClosePreview();
 
             string projectInfo = JsonConvert.SerializeObject(project);
 

@@ -30,7 +30,8 @@ namespace UsabilityStudio
         }
 
         /// <summary>
-        /// Renames the selected project; its folder follows the new name.
+        /// Renames the selected project; its folder is renamed first, and the project keeps its
+        /// old name when that fails.
         /// </summary>
         private void OnEditProjectClick(object sender, RoutedEventArgs e)
         {
@@ -44,9 +45,9 @@ namespace UsabilityStudio
             if (string.IsNullOrEmpty(dialog.ProjectName)) return;
             string oldFolder = Paths.OutputFolder + project.FolderName;
             ClosePreview();
-            project.Name = dialog.ProjectName;
+            if (MoveFolder(oldFolder, Paths.OutputFolder + IdHelper.FolderName(project.Id, dialog.ProjectName)))
+                project.Name = dialog.ProjectName;
             project.Description = dialog.Description;
-            MoveFolder(oldFolder, Paths.OutputFolder + project.FolderName);
             UpdateSessionPaths();
             SaveProjects();
             projectsList.Items.Refresh();
@@ -59,7 +60,8 @@ namespace UsabilityStudio
 
         /// <summary>
         /// Edits the selected session in the test window: name, description, tasks and project.
-        /// Its folder follows the new name, and a new project moves it there.
+        /// Its folder is renamed first, and the session keeps its old name when that fails; a new
+        /// project moves it there.
         /// </summary>
         private void OnEditSessionClick(object sender, RoutedEventArgs e)
         {
@@ -78,12 +80,25 @@ namespace UsabilityStudio
             ObservableCollection<SessionFile> taskItems = (ObservableCollection<SessionFile>)testWin.Resources[TestWindow.TasksKey];
             foreach (SessionFile task in session.Tasks)
                 taskItems.Add(new SessionFile() { Id = task.Id, SessionId = task.SessionId, SortOrder = task.SortOrder, Description = task.Description, TimeLimit = task.TimeLimit });
+            // A new project name creates a project, so the licence is checked as in OnNewTestClick.
+            if (licenseInfo.IsRegistered == false && !IsLicenseValid())
+            {
+                RegistrationWindow licenseWin = new RegistrationWindow();
+                licenseWin.Owner = this;
+                licenseWin.ShowDialog();
+                if (licenseInfo.IsRegistered == false && !IsLicenseValid())
+                {
+                    Application.Current.Shutdown();
+                    return;
+                }
+            }
             testWin.ShowDialog();
             if (string.IsNullOrEmpty(testWin.EnteredName)) return;
 
             string oldFolder = Paths.OutputFolder + project.FolderName + "\\" + session.FolderName;
             ClosePreview();
-            session.Name = testWin.EnteredName;
+            if (MoveFolder(oldFolder, Paths.OutputFolder + project.FolderName + "\\" + IdHelper.FolderName(session.Id, testWin.EnteredName)))
+                session.Name = testWin.EnteredName;
             session.Description = testWin.Description;
             session.Tasks.Clear();
             foreach (SessionFile task in taskItems)
@@ -92,7 +107,6 @@ namespace UsabilityStudio
                 task.SortOrder = session.Tasks.Count + 1;
                 session.Tasks.Add(task);
             }
-            MoveFolder(oldFolder, Paths.OutputFolder + project.FolderName + "\\" + session.FolderName);
 
             Project target = null;
             foreach (Project p in AppState.allProjects)
@@ -127,6 +141,7 @@ namespace UsabilityStudio
         {
             RefreshSelection();
             if (null == SelectedProject || null == CurrentRecording) return;
+            ClosePreview();
             ExportWindow exportWindow = new ExportWindow();
             exportWindow.Owner = this;
             exportWindow.Session = Paths;
@@ -174,23 +189,34 @@ namespace UsabilityStudio
             Process.Start(Path.Combine(Paths.ExecutableDirectory, Properties.Resources.HelpFileName));
         }
 
+        private void OnAboutClick(object sender, RoutedEventArgs e)
+        {
+            MessageBox.Show(this, Properties.Resources.TextCopyright + "\n\n" + Properties.Resources.TextAboutWarning, Properties.Resources.WindowTitleAbout, MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
         private void OnWebSiteClick(object sender, RoutedEventArgs e)
         {
             Process.Start(Properties.Resources.UrlWebSite);
         }
 
         /// <summary>
-        /// Renames a project or session folder after its name changed; a folder that is missing
-        /// or in use keeps its name.
+        /// Renames a project or session folder for a new name. A rename that fails (a folder in
+        /// use, a change of letter case only) is shown, and false tells the caller to keep the old
+        /// name; a missing folder has nothing to rename.
         /// </summary>
-        private static void MoveFolder(string oldFolder, string newFolder)
+        private bool MoveFolder(string oldFolder, string newFolder)
         {
             try
             {
                 if (oldFolder != newFolder && Directory.Exists(oldFolder))
                     Directory.Move(oldFolder, newFolder);
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Properties.Resources.TextUsabilityStudio, MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
+            }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.ComponentModel;
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using UsabilityStudio.Classes;
 
@@ -13,9 +15,16 @@ namespace UsabilityStudio
         private const uint WM_CLOSE = 0x0010;
 
         /// <summary>
-        /// Set while DTimer_Tick moves the slider, so that move is not taken for a seek.
+        /// Set while code moves the slider (DTimer_Tick, a new session's length), so that move is
+        /// not taken for a seek.
         /// </summary>
         private bool isTimerMovingSlider = false;
+
+        /// <summary>
+        /// The session folder whose recordings the preview has moved to its tracks' names; null
+        /// while the preview holds none.
+        /// </summary>
+        private string previewFolder = null;
 
         /// <summary>
         /// Asks the recorder to finish through its window, then brings the window back as
@@ -51,7 +60,8 @@ namespace UsabilityStudio
 
         /// <summary>
         /// Shows the selected session in the recording area with its recordings opened, paused at
-        /// the start.
+        /// the start. As in PlayerWindow, each recording is moved from its first name to the name
+        /// its track loads; ClosePreview moves them back.
         /// </summary>
         private void LoadTestSessionClick(object sender, RoutedEventArgs e)
         {
@@ -59,15 +69,21 @@ namespace UsabilityStudio
             if (null == SelectedProject || null == CurrentRecording) return;
             textSelectedProjectName.Text = SelectedProject.Name;
             textSelectedSessionName.Text = CurrentRecording.Name;
-            playbackTimer.Stop();
+            ClosePreview();
             string folder = IdHelper.GetSessionPath(Paths, SelectedProject, CurrentRecording);
-            MediaPlayer.Source = new Uri(folder + DiagnosticsHelper.Decrypt("MddnF/29arg="), UriKind.RelativeOrAbsolute);
-            ctrlViewerCenter.Source = new Uri(folder + DiagnosticsHelper.Decrypt("tSKI3xsQALw="), UriKind.RelativeOrAbsolute);
-            ctrlViewerRight.Source = new Uri(folder + DiagnosticsHelper.Decrypt("cQADOuqiwlI="), UriKind.RelativeOrAbsolute);
+            previewFolder = folder;
+            MoveRecording(folder, DiagnosticsHelper.Decrypt("tSKI3xsQALw="), DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="));
+            MoveRecording(folder, DiagnosticsHelper.Decrypt("MddnF/29arg="), DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="));
+            MoveRecording(folder, DiagnosticsHelper.Decrypt("cQADOuqiwlI="), DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="));
+            MediaPlayer.Source = new Uri(folder + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
+            ctrlViewerCenter.Source = new Uri(folder + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
+            ctrlViewerRight.Source = new Uri(folder + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), UriKind.RelativeOrAbsolute);
             MediaPlayer.Pause();
             ctrlViewerCenter.Pause();
             ctrlViewerRight.Pause();
+            isTimerMovingSlider = true;
             sliderPosition.Maximum = (double)CurrentRecording.Duration;
+            isTimerMovingSlider = false;
             DTimer_Tick(sender, e);
         }
 
@@ -93,7 +109,8 @@ namespace UsabilityStudio
         }
 
         /// <summary>
-        /// Lets the preview's files go, so that they can be renamed or moved.
+        /// Lets the preview's files go and moves them back to their first names, so that they
+        /// can be renamed, moved, deleted, packed, exported or recorded again.
         /// </summary>
         private void ClosePreview()
         {
@@ -101,6 +118,22 @@ namespace UsabilityStudio
             MediaPlayer.Close();
             ctrlViewerCenter.Close();
             ctrlViewerRight.Close();
+            if (null == previewFolder) return;
+            MoveRecording(previewFolder, DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), DiagnosticsHelper.Decrypt("tSKI3xsQALw="));
+            MoveRecording(previewFolder, DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="), DiagnosticsHelper.Decrypt("MddnF/29arg="));
+            MoveRecording(previewFolder, DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), DiagnosticsHelper.Decrypt("cQADOuqiwlI="));
+            previewFolder = null;
+        }
+
+        private static void MoveRecording(string folder, string fromName, string toName)
+        {
+            if (File.Exists(folder + fromName))
+                File.Move(folder + fromName, folder + toName);
+        }
+
+        private void OnWindowClosing(object sender, CancelEventArgs e)
+        {
+            ClosePreview();
         }
 
         private void OnPlayClick(object sender, RoutedEventArgs e)

@@ -49,6 +49,23 @@ namespace UsabilityStudio
 
         private void OnFieldTextChanged(object sender, TextChangedEventArgs e)
         {
+            // The session's name and the project's text become folder names, so the characters
+            // that ProjectNameDialog strips from a project's name are stripped here as typed. The
+            // box is the name box or the project box's own text box.
+            TextBox box = null == e ? null : e.OriginalSource as TextBox;
+            if (null != box)
+            {
+                // Assigning Text moves the caret, so its old index is put back afterwards.
+                int saveCaretIndex = box.CaretIndex;
+                string text = box.Text;
+                foreach (string character in new string[] { "*", ":", "/", "?", ">", "<", "|", "'", "\"", "\\" })
+                    text = text.Replace(character, "");
+                if (text != box.Text)
+                {
+                    box.Text = text;
+                    box.CaretIndex = saveCaretIndex;
+                }
+            }
             okButton.IsEnabled = "" != nameTextBox.Text.Trim() && "" != CategoryBox.Text.Trim();
         }
 

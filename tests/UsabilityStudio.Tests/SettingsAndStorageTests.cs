@@ -44,6 +44,9 @@ namespace UsabilityStudio.Tests
                 // OnRunClick tells recording from idle by the record button's caption.
                 Assert.Equal("Stop", texts.GetString("ButtonStop"));
                 Assert.Equal("Record", texts.GetString("ButtonStartRecording"));
+                // OnHelpClick starts the help page by this name beside the program.
+                string programFolder = Path.GetDirectoryName(new Uri(typeof(Project).Assembly.CodeBase).LocalPath);
+                Assert.True(File.Exists(Path.Combine(programFolder, texts.GetString("HelpFileName"))));
             }
         }
 
