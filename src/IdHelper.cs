@@ -86,7 +86,7 @@ namespace UsabilityStudio
             // example "C:\Out\" + "P1" + "\" + "S1" + "\" gives "C:\Out\P1\S1\".
             string sourceDirectory = Setting.OutputFolder + sourceProject.FolderName + @"\" + Test.FolderName + @"\";
             string targetDirectory = Setting.OutputFolder + targetProject.FolderName + @"\" + Test.FolderName + @"\";
-            // Only these fixed file names are moved, and any that are missing are skipped.
+            // These fixed file names are moved first, and any that are missing are skipped.
             // File.Move throws if a file of the same name already exists in the target.
             if (System.IO.File.Exists(sourceDirectory + DiagnosticsHelper.Decrypt("tSKI3xsQALw=")))
                 System.IO.File.Move(sourceDirectory + DiagnosticsHelper.Decrypt("tSKI3xsQALw="), targetDirectory + DiagnosticsHelper.Decrypt("tSKI3xsQALw="));
@@ -98,12 +98,15 @@ namespace UsabilityStudio
                 System.IO.File.Move(sourceDirectory + DiagnosticsHelper.Decrypt("kxWc/NsOEdQ="), targetDirectory + DiagnosticsHelper.Decrypt("kxWc/NsOEdQ="));
             if (System.IO.File.Exists(sourceDirectory + DiagnosticsHelper.Decrypt("dqJ5t+OiDqw=")))
                 System.IO.File.Move(sourceDirectory + DiagnosticsHelper.Decrypt("dqJ5t+OiDqw="), targetDirectory + DiagnosticsHelper.Decrypt("dqJ5t+OiDqw="));
+            // Every other file or folder of the session (an exported video, say) goes along too.
+            foreach (string entry in System.IO.Directory.GetFileSystemEntries(sourceDirectory))
+                if (System.IO.File.Exists(entry)) System.IO.File.Move(entry, targetDirectory + System.IO.Path.GetFileName(entry));
+                else System.IO.Directory.Move(entry, targetDirectory + System.IO.Path.GetFileName(entry));
             // The collections change only after every move has succeeded. If a move throws, the
             // session stays listed under the source project.
             targetProject.Sessions.Add(Test);
             sourceProject.Sessions.Remove(Test);
-            // A non-recursive delete throws an IOException if the folder still holds other files.
-            // By that point the session is already listed under the target project.
+            // The folder is empty by now, so the non-recursive delete removes it.
             System.IO.Directory.Delete(sourceDirectory);
             return true;
         }

@@ -389,8 +389,18 @@ namespace UsabilityStudio
                         processRecExe.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
                         // Switching the button text to ButtonStop is what routes the next click to
                         // StopRecording through the comparison at the top of this handler. If the
-                        // process fails to start, StopRecording restores the idle state.
-                        if (true == processRecExe.Start())
+                        // process fails to start, the error is shown and StopRecording restores the
+                        // idle state.
+                        bool started = false;
+                        try
+                        {
+                            started = processRecExe.Start();
+                        }
+                        catch (Exception ex)
+                        {
+                            System.Windows.MessageBox.Show(this, ex.Message, UsabilityStudio.Properties.Resources.TextUsabilityStudio, MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
+                        if (true == started)
                         {
                             Hide();
                             trayIcon.Visible = true;

@@ -46,6 +46,11 @@ namespace UsabilityStudio
             if (project == null) return;
             // The pack reads the session files, which the preview must let go.
             ClosePreview();
+            // The user picks where the pack goes; the dialog asks before an existing file is
+            // replaced.
+            SaveFileDialog saveDialog = new SaveFileDialog();
+            saveDialog.FileName = project.FolderName;
+            if (true != saveDialog.ShowDialog(this)) return;
 
             string projectInfo = JsonConvert.SerializeObject(project);
 
@@ -68,31 +73,31 @@ namespace UsabilityStudio
                 if (File.Exists(fileA))
                 {
 
-                    FileStream f1 = File.Open(fileA, FileMode.Open);
+                    FileStream f1 = File.Open(fileA, FileMode.Open, FileAccess.Read);
                     metaList.Add(new ProjectFileEntry() { fileName="bin.a", testId=test.Id, size = f1.Length });
                     f1.Close();
                 }
                 if (File.Exists(fileB))
                 {
-                    FileStream f2 = File.Open(fileB, FileMode.Open);
+                    FileStream f2 = File.Open(fileB, FileMode.Open, FileAccess.Read);
                     metaList.Add(new ProjectFileEntry() { fileName = "bin.b", testId = test.Id, size = f2.Length });
                     f2.Close();
                 }
                 if (File.Exists(fileC))
                 {
-                    FileStream f3 = File.Open(fileC, FileMode.Open);
+                    FileStream f3 = File.Open(fileC, FileMode.Open, FileAccess.Read);
                     metaList.Add(new ProjectFileEntry() { fileName = "bin.c", testId = test.Id, size = f3.Length });
                     f3.Close();
                 }
                 if (File.Exists(fileD))
                 {
-                    FileStream f4 = File.Open(fileD, FileMode.Open);
+                    FileStream f4 = File.Open(fileD, FileMode.Open, FileAccess.Read);
                     metaList.Add(new ProjectFileEntry() { fileName = "bin.d", testId = test.Id, size = f4.Length });
                     f4.Close();
                 }
                 if (File.Exists(fileE))
                 {
-                    FileStream f5 = File.Open(fileE, FileMode.Open);
+                    FileStream f5 = File.Open(fileE, FileMode.Open, FileAccess.Read);
                     metaList.Add(new ProjectFileEntry() { fileName = "bin.e", testId = test.Id, size = f5.Length });
                     f5.Close();
                 }
@@ -100,39 +105,42 @@ namespace UsabilityStudio
 
             string metaInfo = JsonConvert.SerializeObject(metaList);
 
-            // CreateNew throws IOException if the target already exists, so an earlier pack at
-            // this path stops the export before anything is written.
-            FileStream zipFile = new FileStream("c:\\pack", FileMode.CreateNew);
+            FileStream zipFile = new FileStream(saveDialog.FileName, FileMode.Create);
             BinaryWriter bw = new BinaryWriter(zipFile);
-
-            string bwInfo = "Usability Studio Project Pack";
-            // Each string is stored as an Int32 character count followed by BinaryWriter's own
-            // length-prefixed UTF-8 string, so a reader must consume both. The count is in chars,
-            // not bytes.
-            bw.Write(bwInfo.Length); bw.Write(bwInfo);
-            bw.Write(projectInfo.Length); bw.Write(projectInfo);
-            bw.Write(metaInfo.Length); bw.Write(metaInfo);
-
-            // This must check the same paths in the same order as the metadata loop. A file
-            // created or deleted between the two loops would leave the sizes out of step with the
-            // payload.
-            foreach (var test in project.Sessions)
+            try
             {
-                string fileA = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.a";
-                string fileB = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.b";
-                string fileC = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.c";
-                string fileD = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.d";
-                string fileE = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.e";
+                string bwInfo = "Usability Studio Project Pack";
+                // Each string is stored as an Int32 character count followed by BinaryWriter's own
+                // length-prefixed UTF-8 string, so a reader must consume both. The count is in chars,
+                // not bytes.
+                bw.Write(bwInfo.Length); bw.Write(bwInfo);
+                bw.Write(projectInfo.Length); bw.Write(projectInfo);
+                bw.Write(metaInfo.Length); bw.Write(metaInfo);
 
-                if (File.Exists(fileA)) writeFileToPack(bw, fileA);
-                if (File.Exists(fileB)) writeFileToPack(bw, fileB);
-                if (File.Exists(fileC)) writeFileToPack(bw, fileC);
-                if (File.Exists(fileD)) writeFileToPack(bw, fileD);
-                if (File.Exists(fileE)) writeFileToPack(bw, fileE);
+                // This must check the same paths in the same order as the metadata loop. A file
+                // created or deleted between the two loops would leave the sizes out of step with the
+                // payload.
+                foreach (var test in project.Sessions)
+                {
+                    string fileA = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.a";
+                    string fileB = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.b";
+                    string fileC = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.c";
+                    string fileD = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.d";
+                    string fileE = Paths.OutputFolder + @"\" + project.FolderName + @"\" + test.FolderName + @"\bin.e";
+
+                    if (File.Exists(fileA)) writeFileToPack(bw, fileA);
+                    if (File.Exists(fileB)) writeFileToPack(bw, fileB);
+                    if (File.Exists(fileC)) writeFileToPack(bw, fileC);
+                    if (File.Exists(fileD)) writeFileToPack(bw, fileD);
+                    if (File.Exists(fileE)) writeFileToPack(bw, fileE);
+                }
             }
-
-            bw.Close();
-            zipFile.Close();
+            finally
+            {
+                // A file that cannot be read still leaves the pack closed.
+                bw.Close();
+                zipFile.Close();
+            }
         }
 
         private void writeFileToPack(BinaryWriter bw, string path)
@@ -140,14 +148,16 @@ namespace UsabilityStudio
             // Files are copied in chunks of at most 100000 bytes. The loop ends when Read returns
             // 0 at end of file, so an empty file writes nothing.
             byte[] buffer = new byte[100000];
-            FileStream fs = new FileStream (path, FileMode.Open);
-            int rd = fs.Read(buffer,0,buffer.Length);
-            while (0<rd)
+            using (FileStream fs = new FileStream (path, FileMode.Open, FileAccess.Read))
             {
-                bw.Write(buffer, 0, rd);
-                rd = fs.Read(buffer, 0, buffer.Length - 3);
+                int rd = fs.Read(buffer,0,buffer.Length);
+                while (0<rd)
+                {
+                    bw.Write(buffer, 0, rd);
+                    rd = fs.Read(buffer, 0, buffer.Length - 3);
+                }
+                fs.Close();
             }
-            fs.Close();
         }
 
         private void menuSessionCopy_Click(object sender, RoutedEventArgs e)

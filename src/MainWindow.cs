@@ -114,11 +114,13 @@ namespace UsabilityStudio
 
                         if (name != originalFileName)
                         {
+                            // A folder that cannot be renamed gets no record, so none points
+                            // to a folder that is not there.
                             try
                             {
                                 Directory.Move(originalFileName, name);
                             }
-                            catch (Exception exc) { }
+                            catch (Exception exc) { continue; }
                         }
 
                         IdHelper.CreateSession(Paths, project, lowestFolderId, splitField[1].Trim(), "");
@@ -174,11 +176,12 @@ namespace UsabilityStudio
 
                     if (m_N != originalFileName)
                     {
+                        // As for sessions: a folder that cannot be renamed gets no record.
                         try
                         {
                             Directory.Move(originalFileName, m_N);
                         }
-                        catch (Exception eee) { }
+                        catch (Exception eee) { continue; }
                     }
                     IdHelper.CreateProject(Paths, AppState.allProjects, counter, allProjectDirs[1].Trim(), "");
                 }
@@ -239,11 +242,13 @@ namespace UsabilityStudio
                     catch (Exception) { } //Pokud nebude soubor dostupne, tak se proste tise precenka a pokracuje se dale
 
                     webClientInstance.DownloadFile(DiagnosticsHelper.Decrypt("7kMuIK6G51rdD4PGN9XSBYCpJiQYj7fRfLPM8f9k/zgZIIUneKPo/A==") + serVersionNumber_ + DiagnosticsHelper.Decrypt("TpQiVdiGZg4="), sDownloadPathFile);
+                    // Only the file just downloaded is registered: when it cannot take the loader's
+                    // name (an old loader that could not be deleted still has it), nothing is.
                     try
                     {
                         File.Move(sDownloadPathFile, sDownloadPathLoader); //Prejmenovani stahovaneho souboru na implicitni Loader jmeno
                     }
-                    catch (Exception) { }
+                    catch (Exception) { return; }
 
                     if (File.Exists(sDownloadPathLoader))
                     {
@@ -282,8 +287,14 @@ namespace UsabilityStudio
 
             string output = JsonConvert.SerializeObject(AppState.allProjects);
             StreamWriter sw = new StreamWriter(folder, false, Encoding.UTF8);
-            sw.Write(output);
-            sw.Close();
+            try
+            {
+                sw.Write(output);
+            }
+            finally
+            {
+                sw.Close();
+            }
         }
 
         /// <summary>

@@ -142,10 +142,12 @@ namespace UsabilityStudio
             // An empty machine name in OpenRemoteBaseKey opens the local hive.
             RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, string.Empty);
             if (!flagExists)
-                baseKey.CreateSubKey(settingsKeyPath);
+                baseKey.CreateSubKey(settingsKeyPath).Close();
             RegistryKey settingsKey = baseKey.OpenSubKey(settingsKeyPath, true);
             // The flag is reset to 0 on every start, whether or not it existed before.
             settingsKey.SetValue(flagName, 0, RegistryValueKind.DWord);
+            settingsKey.Close();
+            baseKey.Close();
 
             licenseInfo = new RegistrationInfo();
             bool needsNewKey = false;

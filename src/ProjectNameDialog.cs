@@ -77,15 +77,17 @@ namespace UsabilityStudio
                 return;
             }
 
-            // With no project list, OK keeps whatever enabled state it had.
-            if (null == Projects) return;
-            foreach (Project p in Projects)
+            // With no project list, no name is taken, so any name that is not empty enables OK.
+            if (null != Projects)
             {
-                // The project being edited is skipped, so keeping its own name stays allowed.
-                if (p.Name == nameTextBox.Text.Trim() && _EditedProject != p)
+                foreach (Project p in Projects)
                 {
-                    okButton.IsEnabled = false;
-                    return;
+                    // The project being edited is skipped, so keeping its own name stays allowed.
+                    if (p.Name == nameTextBox.Text.Trim() && _EditedProject != p)
+                    {
+                        okButton.IsEnabled = false;
+                        return;
+                    }
                 }
             }
 
