@@ -349,7 +349,8 @@ namespace UsabilityStudio
                 targetItem = targetItem.Substring(1, targetItem.Length - 2);
                 // Safe to split on ':' only because the text fields were escaped when written.
                 values = targetItem.Split(':');
-                if (1 < values.Length)
+                // An empty folder field keeps the folder as it was.
+                if (1 < values.Length && "" != ConvertRetransform(values[0]))
                 {
                     this.OutputFolder = (ConvertRetransform(values[0]));
                     // Keeps a trailing backslash so the folder can be joined directly with a file

@@ -120,80 +120,97 @@ namespace UsabilityStudio
             AviFile screenFile = new AviFile();
             AviFile cameraFile = new AviFile();
             AviFile outputFile = new AviFile();
-            AviFile.AviStream screenStream = screenFile.OpenStream(screenPath);
-            AviFile.AviStream cameraStream = cameraFile.OpenStream(cameraPath);
-            // Only as many frames as the shorter of the two recordings are merged, so the longer
-            // one's tail is dropped. When either stream has no frames, nothing is written, no
-            // result is set, and the completion handler just closes the window.
-            int frameCount = Math.Min(screenStream.FrameCount, cameraStream.FrameCount);
-
-            if (frameCount > 0)
+            try
             {
-                try
-                {
-                    int value = 0;
-                    if (UsabilityStudio.Classes.DiagnosticsHelper.TryReadRegistryValue<int>(Microsoft.Win32.RegistryHive.CurrentUser, UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN"), UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("GVHh/aj7CS9+Y3Yx0gvw/A=="), Microsoft.Win32.RegistryValueKind.DWord, out value))
-                    {
-                        Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, string.Empty);
-                        Microsoft.Win32.RegistryKey subKey = baseKey.OpenSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN"), true);
-                        subKey.SetValue(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("GVHh/aj7CS9+Y3Yx0gvw/A=="), 0, Microsoft.Win32.RegistryValueKind.DWord);
-                    }
-                    else
-                    {
-                        Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, string.Empty);
-                        baseKey.CreateSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN"));
-                        Microsoft.Win32.RegistryKey subKey = baseKey.OpenSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN"), true);
-                        subKey.SetValue(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("GVHh/aj7CS9+Y3Yx0gvw/A=="), 0, Microsoft.Win32.RegistryValueKind.DWord);
-                    }
-                }
-                catch (Exception) { }
+                AviFile.AviStream screenStream = screenFile.OpenStream(screenPath);
+                AviFile.AviStream cameraStream = cameraFile.OpenStream(cameraPath);
+                // Only as many frames as the shorter of the two recordings are merged, so the longer
+                // one's tail is dropped. When either stream has no frames, nothing is written, no
+                // result is set, and the completion handler just closes the window.
+                int frameCount = Math.Min(screenStream.FrameCount, cameraStream.FrameCount);
 
-                arguments.Session.FindInstalledCodec();
-                // The output takes its frame rate from the screen stream and is created from the
-                // first screen frame, before any camera frame is drawn.
-                outputFile.Create(arguments.OutputPath, screenStream.FrameRate, screenFile.GetFrame(0, screenStream), arguments.Session.CompressOptions);
-
-                System.Drawing.Imaging.ColorMatrix colorMatrix = new System.Drawing.Imaging.ColorMatrix();
-                // Matrix33 scales alpha, so the camera overlay is drawn at 80% opacity over the
-                // screen frame.
-                colorMatrix.Matrix33 = 0.8f;
-                System.Drawing.Imaging.ImageAttributes imageAttributes = new System.Drawing.Imaging.ImageAttributes();
-                imageAttributes.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-                // isClosing and isCanceled are checked before every frame, so a cancel or a close
-                // takes effect between frames, not in the middle of one.
-                for (int i = 0; !isClosing && !isCanceled && i < frameCount; i++)
+                if (frameCount > 0)
                 {
-                    System.Threading.Thread.Sleep(1);
-                    System.Drawing.Bitmap screenFrame = screenFile.GetFrame(i, screenStream);
-                    System.Drawing.Bitmap cameraFrame = cameraFile.GetFrame(i, cameraStream);
-                    System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(screenFrame);
-                    // This puts the camera frame in the bottom-right corner with a 10-pixel
-                    // margin. For example, a 1280x720 screen and a 320x240 camera give (950, 470).
-                    // A camera frame larger than the screen frame gives negative coordinates, and
-                    // the image is clipped.
-                    System.Drawing.Point position = new System.Drawing.Point(screenFrame.Width - cameraFrame.Width - 10, screenFrame.Height - cameraFrame.Height - 10);
-                    graphics.DrawImage(cameraFrame,
-                        new System.Drawing.Rectangle(position.X, position.Y, cameraFrame.Width, cameraFrame.Height), 0, 0, cameraFrame.Width, cameraFrame.Height, System.Drawing.GraphicsUnit.Pixel,
-                        imageAttributes);
-                    outputFile.AddFrame(screenFrame, i);
-                    // This uses integer arithmetic, so progress stays below 100 inside the loop.
-                    // For example, i = 49 of 200 frames reports 24. The final 100 is sent after
-                    // the loop.
-                    arguments.Worker.ReportProgress(100 * i / frameCount);
+                    try
+                    {
+                        int value = 0;
+                        if (UsabilityStudio.Classes.DiagnosticsHelper.TryReadRegistryValue<int>(Microsoft.Win32.RegistryHive.CurrentUser, UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN"), UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("GVHh/aj7CS9+Y3Yx0gvw/A=="), Microsoft.Win32.RegistryValueKind.DWord, out value))
+                        {
+                            Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, string.Empty);
+                            Microsoft.Win32.RegistryKey subKey = baseKey.OpenSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN"), true);
+                            subKey.SetValue(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("GVHh/aj7CS9+Y3Yx0gvw/A=="), 0, Microsoft.Win32.RegistryValueKind.DWord);
+                            subKey.Close();
+                            baseKey.Close();
+                        }
+                        else
+                        {
+                            Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, string.Empty);
+                            baseKey.CreateSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN")).Close();
+                            Microsoft.Win32.RegistryKey subKey = baseKey.OpenSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("Vjrhx8+0x3KtVuufohqRkbxcZawzymTN"), true);
+                            subKey.SetValue(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("GVHh/aj7CS9+Y3Yx0gvw/A=="), 0, Microsoft.Win32.RegistryValueKind.DWord);
+                            subKey.Close();
+                            baseKey.Close();
+                        }
+                    }
+                    catch (Exception) { }
+
+                    arguments.Session.FindInstalledCodec();
+                    // The output takes its frame rate from the screen stream and is created from the
+                    // first screen frame, before any camera frame is drawn.
+                    outputFile.Create(arguments.OutputPath, screenStream.FrameRate, screenFile.GetFrame(0, screenStream), arguments.Session.CompressOptions);
+
+                    System.Drawing.Imaging.ColorMatrix colorMatrix = new System.Drawing.Imaging.ColorMatrix();
+                    // Matrix33 scales alpha, so the camera overlay is drawn at 80% opacity over the
+                    // screen frame.
+                    colorMatrix.Matrix33 = 0.8f;
+                    System.Drawing.Imaging.ImageAttributes imageAttributes = new System.Drawing.Imaging.ImageAttributes();
+                    imageAttributes.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
+                    // isClosing and isCanceled are checked before every frame, so a cancel or a close
+                    // takes effect between frames, not in the middle of one.
+                    for (int i = 0; !isClosing && !isCanceled && i < frameCount; i++)
+                    {
+                        System.Threading.Thread.Sleep(1);
+                        System.Drawing.Bitmap screenFrame = screenFile.GetFrame(i, screenStream);
+                        System.Drawing.Bitmap cameraFrame = cameraFile.GetFrame(i, cameraStream);
+                        System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(screenFrame);
+                        // This puts the camera frame in the bottom-right corner with a 10-pixel
+                        // margin. For example, a 1280x720 screen and a 320x240 camera give (950, 470).
+                        // A camera frame larger than the screen frame gives negative coordinates, and
+                        // the image is clipped.
+                        System.Drawing.Point position = new System.Drawing.Point(screenFrame.Width - cameraFrame.Width - 10, screenFrame.Height - cameraFrame.Height - 10);
+                        graphics.DrawImage(cameraFrame,
+                            new System.Drawing.Rectangle(position.X, position.Y, cameraFrame.Width, cameraFrame.Height), 0, 0, cameraFrame.Width, cameraFrame.Height, System.Drawing.GraphicsUnit.Pixel,
+                            imageAttributes);
+                        outputFile.AddFrame(screenFrame, i);
+                        graphics.Dispose();
+                        cameraFrame.Dispose();
+                        screenFrame.Dispose();
+                        // This uses integer arithmetic, so progress stays below 100 inside the loop.
+                        // For example, i = 49 of 200 frames reports 24. The final 100 is sent after
+                        // the loop.
+                        arguments.Worker.ReportProgress(100 * i / frameCount);
+                    }
+                    arguments.Worker.ReportProgress(100);
+                    screenFile.CloseStream(screenStream);
+                    cameraFile.CloseStream(cameraStream);
+                    outputFile.Close();
+                    // When the window is closing, e.Result stays null, so the completion handler
+                    // neither merges the sidecar nor opens the video. The streams are still closed
+                    // first.
+                    if (isClosing) { return; }
+                    ExportResult result = new ExportResult() { SidecarPath = sidecarPath, VideoPath = arguments.OutputPath };
+                    e.Result = result;
                 }
-                arguments.Worker.ReportProgress(100);
-                screenFile.CloseStream(screenStream);
-                cameraFile.CloseStream(cameraStream);
-                outputFile.Close();
-                // When the window is closing, e.Result stays null, so the completion handler
-                // neither merges the sidecar nor opens the video. The streams are still closed
-                // first.
-                if (isClosing) { return; }
-                ExportResult result = new ExportResult() { SidecarPath = sidecarPath, VideoPath = arguments.OutputPath };
-                e.Result = result;
+                else
+                {
+                    screenFile.Close();
+                    cameraFile.Close();
+                    outputFile.Close();
+                }
             }
-            else
+            finally
             {
+                // After an error too, the streams and the output file are let go.
                 screenFile.Close();
                 cameraFile.Close();
                 outputFile.Close();
@@ -261,9 +278,12 @@ namespace UsabilityStudio
         {
             IsBusy = false;
             ExportProgressBar.Value = 0;
-            // The sidecar merge and opening the video happen on the UI thread, and only for a run
-            // that finished without being cancelled through the Export button.
-            if (e.Result != null && !isCanceled)
+            // A failed run has no result: its error is shown. The sidecar merge and opening the
+            // video happen on the UI thread, and only for a run that finished without being
+            // cancelled through the Export button.
+            if (null != e.Error)
+                System.Windows.Forms.MessageBox.Show(e.Error.Message, "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            else if (e.Result != null && !isCanceled)
             {
                 ExportResult result = (ExportResult)e.Result;
                 AviFile aviFile = new AviFile();
@@ -336,7 +356,8 @@ namespace UsabilityStudio
         {
             BackgroundWorker worker = (BackgroundWorker)this.Resources[UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("rFqDLOThZgBwLlextHJDmg==")];
             // While an export runs, the Export button acts as a cancel button. The UI resets at
-            // once, without waiting for the worker to stop.
+            // once, without waiting for the worker to stop; a click before it has stopped starts
+            // nothing.
             if (IsBusy)
             {
                 worker.CancelAsync();
@@ -345,13 +366,14 @@ namespace UsabilityStudio
                 IsBusy = false;
                 isCanceled = true;
             }
-            else
+            else if (!worker.IsBusy)
             {
                 isCanceled = false;
-                string directory = System.IO.Path.GetDirectoryName(PathTextBox.Text);
+                string directory = "" == PathTextBox.Text ? "" : System.IO.Path.GetDirectoryName(PathTextBox.Text);
                 // A missing output folder is created up front. If creation fails, the error is
-                // shown and no export starts.
-                if (!System.IO.Directory.Exists(directory))
+                // shown and no export starts. An empty path exports into the session folder, as
+                // DoWork does with it.
+                if ("" != PathTextBox.Text && !System.IO.Directory.Exists(directory))
                 {
                     try
                     {

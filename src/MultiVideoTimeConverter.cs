@@ -21,10 +21,10 @@ namespace UsabilityStudio
             TimeSpan t1 = (TimeSpan)value[0];
             TimeSpan t2 = (TimeSpan)value[1];
             TimeSpan t3 = (TimeSpan)value[2];
-            // Takes the smaller of the first two, then the larger of that and the third: for 5 s,
-            // 3 s, 4 s the result is 4000 ms.
+            // Takes the smaller of the first two, then the smaller of that and the third: for 5 s,
+            // 3 s, 4 s the result is 3000 ms.
             TimeSpan lowest = t1 > t2 ? t2 : t1;
-            lowest = lowest > t3 ? lowest : t3;
+            lowest = lowest > t3 ? t3 : lowest;
             return lowest.TotalMilliseconds;
         }
 

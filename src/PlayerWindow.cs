@@ -162,9 +162,8 @@ namespace UsabilityStudio
                 else
                     PlayerPause();
             }
-            // This block also runs when Shift is held, so Shift+Left seeks 2 s plus 10 s, 12 s in
-            // all.
-            if (Key.Left == e.Key)
+            // Left alone seeks 2 s back, Shift+Left 10 s.
+            if (Key.Left == e.Key && ModifierKeys.Shift != e.KeyboardDevice.Modifiers)
             {
                 TimeSpan ts = TimeSpan.FromSeconds(2);
                 mainMedia.Position -= ts;
@@ -178,8 +177,8 @@ namespace UsabilityStudio
                 effectsMedia.Position -= ts;
                 ambienceMedia.Position -= ts;
             }
-            // As with Left, Shift+Right runs both blocks and moves forward 12 s.
-            if (Key.Right == e.Key)
+            // As with Left: Right alone moves forward 2 s, Shift+Right 10 s.
+            if (Key.Right == e.Key && ModifierKeys.Shift != e.KeyboardDevice.Modifiers)
             {
                 TimeSpan ts = TimeSpan.FromSeconds(2);
                 mainMedia.Position += ts;

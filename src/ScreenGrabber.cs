@@ -57,7 +57,12 @@ namespace UsabilityStudio
                         y = ci.ptScreenPos.y - ii.yHotspot;
                         Icon icon = Icon.FromHandle(iPtr);
                         ret = icon.ToBitmap();
+                        // The bitmap is a copy: the icon and the bitmaps GetIconInfo made go.
+                        icon.Dispose();
+                        User32Native.DeleteObject(ii.hbmMask);
+                        User32Native.DeleteObject(ii.hbmColor);
                     }
+                    User32Native.DestroyIcon(iPtr);
                 }
             }
 
@@ -79,6 +84,7 @@ namespace UsabilityStudio
                 // Drawn over the frame already copied into Screenshot, so the pointer sits on top
                 // of the screen image.
                 g.DrawImage(cursor, xpoint, ypoint);
+                cursor.Dispose();
             }
         }
         // キャプチャを行う関数

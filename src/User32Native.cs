@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace UsabilityStudio
 {
     /// <summary>
-    /// The user32 declarations ScreenGrabber uses to draw the cursor.
+    /// The user32 (and gdi32) declarations ScreenGrabber uses to draw the cursor.
     /// </summary>
     public static class User32Native
     {
@@ -42,5 +42,11 @@ namespace UsabilityStudio
 
         [DllImport("user32.dll")]
         public static extern bool GetIconInfo(IntPtr hIcon, out ICONINFO piconinfo);
+
+        [DllImport("user32.dll")]
+        public static extern bool DestroyIcon(IntPtr hIcon);
+
+        [DllImport("gdi32.dll")]
+        public static extern bool DeleteObject(IntPtr hObject);
     }
 }
