@@ -169,25 +169,33 @@ namespace UsabilityStudio.Classes
             {
                 // Everything from opening the stream on is inside the try, so network failures
                 // appear only through error and the method returns an empty response.
-                System.IO.Stream stream2 = request.GetRequestStream();
-                stream2.Write(bytes, 0, bytes.Length);
-                stream2.Close();
-                System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)request.GetResponse();
-                System.IO.Stream stream = webResponse.GetResponseStream();
-                System.Text.Encoding encode = System.Text.Encoding.GetEncoding(Decrypt("pqTwPHebwLc="));
+                // The using blocks close the request stream and the response when a write or a read
+                // fails too.
+                using (System.IO.Stream stream2 = request.GetRequestStream())
+                {
+                    stream2.Write(bytes, 0, bytes.Length);
+                    stream2.Close();
+                }
+                using (System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)request.GetResponse())
+                {
+                    System.IO.Stream stream = webResponse.GetResponseStream();
+                    System.Text.Encoding encode = System.Text.Encoding.GetEncoding(Decrypt("pqTwPHebwLc="));
 
-                // Pipes the stream to a higher level stream reader with the required encoding format.
-                System.IO.StreamReader readStream = new System.IO.StreamReader(stream, encode);
-                response = readStream.ReadToEnd();
+                    // Pipes the stream to a higher level stream reader with the required encoding format.
+                    System.IO.StreamReader readStream = new System.IO.StreamReader(stream, encode);
+                    response = readStream.ReadToEnd();
 
-                readStream.Close();
-                stream.Close();
-                webResponse.Close();
-
+                    readStream.Close();
+                    stream.Close();
+                    webResponse.Close();
+                }
             }
             catch (Exception e)
             {
                 error = e.Message;
+                // An error status comes as a WebException whose response is still open.
+                if (e is System.Net.WebException && null != ((System.Net.WebException)e).Response)
+                    ((System.Net.WebException)e).Response.Close();
             }
 
             return response;
@@ -272,13 +280,19 @@ namespace UsabilityStudio.Classes
                 var subKeyNames = key.GetSubKeyNames();
                 foreach (var subKeyName in subKeyNames)
                 {
-                    AddVersion(key.OpenSubKey(subKeyName), subKeyName, versions);
-                    // Unlike AddVersion, OpenSubKey(subKeyName) is not null-checked here, so a
-                    // subkey that vanishes between listing and opening throws a
-                    // NullReferenceException.
-                    AddVersion(key.OpenSubKey(subKeyName).OpenSubKey("Client"), subKeyName, versions);
-                    AddVersion(key.OpenSubKey(subKeyName).OpenSubKey("Full"), subKeyName, versions);
+                    // Unlike AddVersion, the subkey is not null-checked here, so a subkey that
+                    // vanishes between listing and opening throws a NullReferenceException. Every
+                    // key opened here is closed again.
+                    using (var subKey = key.OpenSubKey(subKeyName))
+                    using (var clientKey = subKey.OpenSubKey("Client"))
+                    using (var fullKey = subKey.OpenSubKey("Full"))
+                    {
+                        AddVersion(subKey, subKeyName, versions);
+                        AddVersion(clientKey, subKeyName, versions);
+                        AddVersion(fullKey, subKeyName, versions);
+                    }
                 }
+                key.Close();
             }
 
             return versions;

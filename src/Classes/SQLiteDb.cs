@@ -86,9 +86,10 @@ namespace UsabilityStudio.Classes
         {
             PathToDB = dbName;
             // Changes the process-wide working directory to the database folder, which affects
-            // every relative path used elsewhere; a bare file name with no directory makes this
-            // throw.
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(PathToDB));
+            // every relative path used elsewhere; a bare file name with no directory leaves it as
+            // it is.
+            if ("" != Path.GetDirectoryName(PathToDB))
+                Directory.SetCurrentDirectory(Path.GetDirectoryName(PathToDB));
             SQLiteConn.ConnectionString = "Data Source=" + PathToDB + ";Version=3;";
             // Opening a path that does not exist creates a new empty database file.
             SQLiteConn.Open();
@@ -105,7 +106,8 @@ namespace UsabilityStudio.Classes
             m_Cmd = new SQLiteCommand(sqlStr, SQLiteConn);
             // LastError is cleared but never set; failures come out as exceptions.
             LastError = string.Empty;
-            m_Cmd.ExecuteNonQuery();
+            using (m_Cmd)
+                m_Cmd.ExecuteNonQuery();
             return true;
         }
 
@@ -119,12 +121,15 @@ namespace UsabilityStudio.Classes
             SQLiteCommand m_Cmd;
             m_Cmd = new SQLiteCommand(sqlStr, SQLiteConn);
             SQLiteDataAdapter da;
-            da = new SQLiteDataAdapter(sqlStr, SQLiteConn);
+            da = new SQLiteDataAdapter(m_Cmd);
             LastError = string.Empty;
             // Reset clears the earlier result, and the returned table belongs to the shared
-            // DataSet, so the next select replaces it.
+            // DataSet, so the next select replaces it. The command and the adapter are disposed
+            // once the rows are read.
             dataSet.Reset();
-            da.Fill(dataSet);
+            using (m_Cmd)
+            using (da)
+                da.Fill(dataSet);
             DataTable m_dataTable = new DataTable();
             // Only the first result set is returned; Table is never updated by this method.
             m_dataTable = dataSet.Tables[0];

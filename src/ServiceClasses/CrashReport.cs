@@ -59,11 +59,17 @@ namespace UsabilityStudio.ServiceClasses
                 {
                     // Each subkey is checked on its own and through two child keys, and one
                     // version can be found at several levels. A missing child key yields null,
-                    // which AddInstalledVersion ignores.
-                    AddInstalledVersion(ndpKey.OpenSubKey(subKeyName), subKeyName, versions);
-                    AddInstalledVersion(ndpKey.OpenSubKey(subKeyName).OpenSubKey(DiagnosticsHelper.Decrypt("LYR2Rpt28p8=")), subKeyName, versions);
-                    AddInstalledVersion(ndpKey.OpenSubKey(subKeyName).OpenSubKey(DiagnosticsHelper.Decrypt("ToyaeoqH09Y=")), subKeyName, versions);
+                    // which AddInstalledVersion ignores. Every key opened here is closed again.
+                    using (RegistryKey subKey = ndpKey.OpenSubKey(subKeyName))
+                    using (RegistryKey clientKey = subKey.OpenSubKey(DiagnosticsHelper.Decrypt("LYR2Rpt28p8=")))
+                    using (RegistryKey fullKey = subKey.OpenSubKey(DiagnosticsHelper.Decrypt("ToyaeoqH09Y=")))
+                    {
+                        AddInstalledVersion(subKey, subKeyName, versions);
+                        AddInstalledVersion(clientKey, subKeyName, versions);
+                        AddInstalledVersion(fullKey, subKeyName, versions);
+                    }
                 }
+                ndpKey.Close();
             }
             return versions;
         }
