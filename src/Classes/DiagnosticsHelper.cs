@@ -194,8 +194,7 @@ namespace UsabilityStudio.Classes
             {
                 error = e.Message;
                 // An error status comes as a WebException whose response is still open.
-                if (e is System.Net.WebException && null != ((System.Net.WebException)e).Response)
-                    ((System.Net.WebException)e).Response.Close();
+                (e as System.Net.WebException)?.Response?.Close();
             }
 
             return response;
