@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace UsabilityStudio {
     /// <summary>
-    /// Interaction logic for UserCtrlQuestion.xaml
+    /// Interaction logic for ConfirmDialog.xaml
     /// </summary>
     public partial class ConfirmDialog: Window {
 
