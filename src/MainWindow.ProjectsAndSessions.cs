@@ -358,14 +358,14 @@ namespace UsabilityStudio
             // Confirmation of project deletion
             question = Properties.Resources.QuestionDeleteProject;
             question = question.Replace("{%1}", selectedProject.Name);
-            ConfirmDialog qwin = new ConfirmDialog();
-            qwin.WindowTitle = Properties.Resources.TextUsabilityStudio;
-            qwin.Question = question;
-            qwin.Owner = this;
-            qwin.ShowDialog();
+            ConfirmDialog confirmDialog = new ConfirmDialog();
+            confirmDialog.WindowTitle = Properties.Resources.TextUsabilityStudio;
+            confirmDialog.Question = question;
+            confirmDialog.Owner = this;
+            confirmDialog.ShowDialog();
 
             // Selected project removal
-            if (qwin.IsYes)
+            if (confirmDialog.IsYes)
             {
                 ClosePreview();
                 foreach (Session session in selectedProject.Sessions)
@@ -450,8 +450,8 @@ namespace UsabilityStudio
             // happens even if file deletion failed.
             if (removeFromList)
             {
-                ObservableCollection<Session> aa1 = (ObservableCollection<Session>)ctrlSessionsList.ItemsSource;
-                aa1.Remove(test);
+                ObservableCollection<Session> sessions = (ObservableCollection<Session>)ctrlSessionsList.ItemsSource;
+                sessions.Remove(test);
             }
             // Saved after every single test deletion, including each one made during a project
             // deletion.

@@ -45,7 +45,7 @@ namespace UsabilityStudio
         private void CheckRecorderState()
         {
             Timer.Stop();
-            buttonPreviousTask.Content = Properties.Resources.ButtonStartRecording;
+            buttonRecord.Content = Properties.Resources.ButtonStartRecording;
             trayIcon.Visible = false;
             Show();
             RefreshSelection();
@@ -82,7 +82,7 @@ namespace UsabilityStudio
             ctrlViewerCenter.Pause();
             ctrlViewerRight.Pause();
             isTimerMovingSlider = true;
-            sliderPosition.Maximum = (double)CurrentRecording.Duration;
+            sliderPosition.Maximum = CurrentRecording.Duration;
             isTimerMovingSlider = false;
             DTimer_Tick(sender, e);
         }

@@ -255,7 +255,7 @@ namespace UsabilityStudio
             }
             // The recording state is inferred from the button caption, so the caption must stay
             // exactly equal to the ButtonStop resource.
-            if (UsabilityStudio.Properties.Resources.ButtonStop == (string)(buttonPreviousTask.Content))
+            if (UsabilityStudio.Properties.Resources.ButtonStop == (string)(buttonRecord.Content))
             {
                 StopRecording();
             }
@@ -405,7 +405,7 @@ namespace UsabilityStudio
                             Hide();
                             trayIcon.Visible = true;
                             Timer.Start();
-                            buttonPreviousTask.Content = UsabilityStudio.Properties.Resources.ButtonStop;
+                            buttonRecord.Content = UsabilityStudio.Properties.Resources.ButtonStop;
                         }
                         else
                             StopRecording();

@@ -25,19 +25,17 @@ namespace UsabilityStudio
             {
                 if (null != registryKey)
                 {
-                    object rodw = null;
-                    object rps = null;
-                    rodw = registryKey.GetValue("horw");
-                    rps = registryKey.GetValue("rps");
-                    if (null != rodw && null != rps)
+                    object recorderWindow = registryKey.GetValue("horw");
+                    object recorderState = registryKey.GetValue("rps");
+                    if (null != recorderWindow && null != recorderState)
                     {
-                        hwndRecExe = (int)rodw;
-                        int nPS = (int)rps;
-                        if (nPS == 0 || 0 == hwndRecExe) CheckRecorderState();
+                        hwndRecExe = (int)recorderWindow;
+                        int state = (int)recorderState;
+                        if (state == 0 || 0 == hwndRecExe) CheckRecorderState();
                     }
                 }
             }
-            catch (Exception ee)
+            catch (Exception)
             {
                 (sender as System.Windows.Threading.DispatcherTimer).Stop();
             }
@@ -47,11 +45,11 @@ namespace UsabilityStudio
         {
             if (null != CurrentRecording)
             {
-                int tmp = CurrentRecording.Duration;
+                int previousDuration = CurrentRecording.Duration;
                 CurrentRecording.Duration = (int)MediaPlayer.NaturalDuration.TimeSpan.TotalMilliseconds;
-                if (tmp != CurrentRecording.Duration)
+                if (previousDuration != CurrentRecording.Duration)
                 {
-                    sliderPosition.Maximum = (double)CurrentRecording.Duration;
+                    sliderPosition.Maximum = CurrentRecording.Duration;
                     UpdateTimeLabel();
                     SaveProjects();
                     ctrlSessionsList.Items.Refresh();
@@ -120,7 +118,7 @@ namespace UsabilityStudio
                             {
                                 Directory.Move(originalFileName, name);
                             }
-                            catch (Exception exc) { continue; }
+                            catch (Exception) { continue; }
                         }
 
                         IdHelper.CreateSession(Paths, project, lowestFolderId, splitField[1].Trim(), "");
@@ -131,59 +129,59 @@ namespace UsabilityStudio
 
         private void RenameAllProjects()
         {
-            String[] allProjectDirs;
+            String[] splitField;
             String[] projects = System.IO.Directory.GetDirectories(Paths.OutputFolder);
             Array.Sort(projects);
 
             foreach (String dir in projects)
             {
-                String acutalProject = dir;
-                acutalProject = Path.GetFileName(acutalProject);
-                acutalProject = acutalProject.Replace(" - ", "|");
-                if (!acutalProject.Contains("|")) acutalProject = "-1|" + acutalProject;
+                String folderName = dir;
+                folderName = Path.GetFileName(folderName);
+                folderName = folderName.Replace(" - ", "|");
+                if (!folderName.Contains("|")) folderName = "-1|" + folderName;
 
-                allProjectDirs = acutalProject.Split('|');
-                allProjectDirs[1] = acutalProject.Substring(allProjectDirs[0].Length + 1).Replace("|", " - ");
-                String originalPrName = allProjectDirs[1];
-                if (20 < allProjectDirs[1].Length) allProjectDirs[1] = allProjectDirs[1].Substring(0, 20);
+                splitField = folderName.Split('|');
+                splitField[1] = folderName.Substring(splitField[0].Length + 1).Replace("|", " - ");
+                String originalPrName = splitField[1];
+                if (20 < splitField[1].Length) splitField[1] = splitField[1].Substring(0, 20);
 
-                if (2 > allProjectDirs.Length) continue;
+                if (2 > splitField.Length) continue;
 
-                Project folder = null;
+                Project found = null;
                 foreach (Project prs in AppState.allProjects)
                 {
-                    String ss = (20 <= prs.Name.Length) ? prs.Name.Substring(0, 20).Trim() : prs.Name.Trim();
-                    if (ss != allProjectDirs[1].Trim()) continue;
-                    if (prs.Id.ToString() != allProjectDirs[0].Trim()) continue;
-                    folder = prs;
+                    String compareName = (20 <= prs.Name.Length) ? prs.Name.Substring(0, 20).Trim() : prs.Name.Trim();
+                    if (compareName != splitField[1].Trim()) continue;
+                    if (prs.Id.ToString() != splitField[0].Trim()) continue;
+                    found = prs;
                     break;
                 }
 
-                if (null == folder)
+                if (null == found)
                 {
                     int counter = IdHelper.NextProjectId(AppState.allProjects);
-                    String m_N = Paths.OutputFolder + counter.ToString() + " - " + allProjectDirs[1].Trim();
+                    String name = Paths.OutputFolder + counter.ToString() + " - " + splitField[1].Trim();
                     String originalFileName = "";
 
-                    if ("-1" == allProjectDirs[0].Trim()) originalFileName = Paths.OutputFolder + originalPrName;
-                    else originalFileName = Paths.OutputFolder + allProjectDirs[0].Trim() + " - " + originalPrName;
+                    if ("-1" == splitField[0].Trim()) originalFileName = Paths.OutputFolder + originalPrName;
+                    else originalFileName = Paths.OutputFolder + splitField[0].Trim() + " - " + originalPrName;
 
-                    while (Directory.Exists(m_N))
+                    while (Directory.Exists(name))
                     {
                         counter++;
-                        m_N = Paths.OutputFolder + counter.ToString() + " - " + allProjectDirs[1].Trim();
+                        name = Paths.OutputFolder + counter.ToString() + " - " + splitField[1].Trim();
                     }
 
-                    if (m_N != originalFileName)
+                    if (name != originalFileName)
                     {
                         // As for sessions: a folder that cannot be renamed gets no record.
                         try
                         {
-                            Directory.Move(originalFileName, m_N);
+                            Directory.Move(originalFileName, name);
                         }
-                        catch (Exception eee) { continue; }
+                        catch (Exception) { continue; }
                     }
-                    IdHelper.CreateProject(Paths, AppState.allProjects, counter, allProjectDirs[1].Trim(), "");
+                    IdHelper.CreateProject(Paths, AppState.allProjects, counter, splitField[1].Trim(), "");
                 }
             }
 
@@ -198,32 +196,31 @@ namespace UsabilityStudio
         private void CheckForUpdate(object sender, DoWorkEventArgs e)
         {
             UpdateCheckArgs version = (UpdateCheckArgs)e.Argument;
-            RegistrationInfo hardwareIdProvider = new RegistrationInfo();
-            string s_HardwareId = RegistrationInfo.EncodeHardwareId(RegistrationInfo.hardwareInfo(), Encoding.UTF8);
+            RegistrationInfo registration = new RegistrationInfo();
+            string hardwareId = RegistrationInfo.EncodeHardwareId(RegistrationInfo.hardwareInfo(), Encoding.UTF8);
             WebClient webClientInstance = new WebClient();
             webClientInstance.Headers.Add(DiagnosticsHelper.Decrypt("GSoXxmyhZ0+uApHh3RmyrA=="), DiagnosticsHelper.Decrypt("KNfif4zK/jspWoIzRnY+nA=="));
-            byte[] _byteArray = null;
+            byte[] response = null;
             try
             {
                 if (version.status)
-                    _byteArray = webClientInstance.DownloadData
-                        ($"{DiagnosticsHelper.Decrypt("7kMuIK6G51rdD4PGN9XSBdWCSaJLaO+u5yBYFB0DZ9SHpqkARrZjogAMLVFwm6Or")}{version.version}{DiagnosticsHelper.Decrypt("Ohm1r8wHmuk=")}{s_HardwareId}{DiagnosticsHelper.Decrypt("5W4hAebkN9o=")}{hardwareIdProvider.MachineKey}{DiagnosticsHelper.Decrypt("/KOwjzHqUuk=")}");
+                    response = webClientInstance.DownloadData
+                        ($"{DiagnosticsHelper.Decrypt("7kMuIK6G51rdD4PGN9XSBdWCSaJLaO+u5yBYFB0DZ9SHpqkARrZjogAMLVFwm6Or")}{version.version}{DiagnosticsHelper.Decrypt("Ohm1r8wHmuk=")}{hardwareId}{DiagnosticsHelper.Decrypt("5W4hAebkN9o=")}{registration.MachineKey}{DiagnosticsHelper.Decrypt("/KOwjzHqUuk=")}");
                 else
-                    _byteArray = webClientInstance.DownloadData
-                        ($"{DiagnosticsHelper.Decrypt("7kMuIK6G51rdD4PGN9XSBdWCSaJLaO+u5yBYFB0DZ9RdlNNqmonZJQAMLVFwm6Or")}{version.version}{DiagnosticsHelper.Decrypt("Ohm1r8wHmuk=")}{s_HardwareId}{DiagnosticsHelper.Decrypt("uZUQ//p2puBiIvmjq+Zylg==")}");
+                    response = webClientInstance.DownloadData
+                        ($"{DiagnosticsHelper.Decrypt("7kMuIK6G51rdD4PGN9XSBdWCSaJLaO+u5yBYFB0DZ9RdlNNqmonZJQAMLVFwm6Or")}{version.version}{DiagnosticsHelper.Decrypt("Ohm1r8wHmuk=")}{hardwareId}{DiagnosticsHelper.Decrypt("uZUQ//p2puBiIvmjq+Zylg==")}");
 
-                if (null != _byteArray)
+                if (null != response)
                 {
                     var sb = new StringBuilder();
-                    for (int i = 0; i < _byteArray.Length; i++)
-                        sb.Append(((char)_byteArray[i]).ToString());
+                    for (int i = 0; i < response.Length; i++)
+                        sb.Append(((char)response[i]).ToString());
 
-                    var serVersionNumber_ = sb.ToString();
-                    Assembly __assembly = Assembly.Load(DiagnosticsHelper.Decrypt("ClIYIQla6+n6kcJ82R3/tQ=="));
-                    Version sSoVersion = AssemblyName.GetAssemblyName(__assembly.Location).Version;
-                    String tiste = sSoVersion.ToString();
+                    var serverVersion = sb.ToString();
+                    Assembly assembly = Assembly.Load(DiagnosticsHelper.Decrypt("ClIYIQla6+n6kcJ82R3/tQ=="));
+                    Version localVersion = AssemblyName.GetAssemblyName(assembly.Location).Version;
 
-                    e.Result = serVersionNumber_ != tiste;
+                    e.Result = serverVersion != localVersion.ToString();
 
                     if ((bool)e.Result == false) return;
 
@@ -241,7 +238,7 @@ namespace UsabilityStudio
                     }
                     catch (Exception) { } //Pokud nebude soubor dostupne, tak se proste tise precenka a pokracuje se dale
 
-                    webClientInstance.DownloadFile(DiagnosticsHelper.Decrypt("7kMuIK6G51rdD4PGN9XSBYCpJiQYj7fRfLPM8f9k/zgZIIUneKPo/A==") + serVersionNumber_ + DiagnosticsHelper.Decrypt("TpQiVdiGZg4="), sDownloadPathFile);
+                    webClientInstance.DownloadFile(DiagnosticsHelper.Decrypt("7kMuIK6G51rdD4PGN9XSBYCpJiQYj7fRfLPM8f9k/zgZIIUneKPo/A==") + serverVersion + DiagnosticsHelper.Decrypt("TpQiVdiGZg4="), sDownloadPathFile);
                     // Only the file just downloaded is registered: when it cannot take the loader's
                     // name (an old loader that could not be deleted still has it), nothing is.
                     try
@@ -259,7 +256,7 @@ namespace UsabilityStudio
                     }
                 }
             }
-            catch (WebException eee)
+            catch (WebException)
             {
 
             }
@@ -366,7 +363,7 @@ namespace UsabilityStudio
                         }
                     }
                 }
-                catch (Exception eee) { }
+                catch (Exception) { }
             }
             Directory.SetCurrentDirectory(sSaveCurrentDir);
         }

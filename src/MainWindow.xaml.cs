@@ -86,7 +86,7 @@ namespace UsabilityStudio
         private int hwndRecExe = 0;
         private Process processRecExe = null;
         private RegistryKey registryKey = null;
-        private ScreenGrabber recordingOptions = new ScreenGrabber();
+        private ScreenGrabber screenGrabber = new ScreenGrabber();
         private AviFile sessionWriter = new AviFile();
         private DispatcherTimer _timer = new DispatcherTimer();
         private Forms.NotifyIcon trayIcon = null;
@@ -247,15 +247,15 @@ namespace UsabilityStudio
             playbackTimer.Tick += new EventHandler(DTimer_Tick);
             playbackTimer.Interval = TimeSpan.FromMilliseconds(200d);
 
-            string projectsFile = Paths.OutputFolder;
-            if (!Directory.Exists(projectsFile))
-                Directory.CreateDirectory(projectsFile);
-            projectsFile += DiagnosticsHelper.Decrypt("/+NZGk+g80Y=");
-
             string databaseFile = Paths.OutputFolder;
             if (!Directory.Exists(databaseFile))
                 Directory.CreateDirectory(databaseFile);
-            databaseFile += DiagnosticsHelper.Decrypt("oTSvPZQKINcMBufx3Ix30Q==");
+            databaseFile += DiagnosticsHelper.Decrypt("/+NZGk+g80Y=");
+
+            string projectsFile = Paths.OutputFolder;
+            if (!Directory.Exists(projectsFile))
+                Directory.CreateDirectory(projectsFile);
+            projectsFile += DiagnosticsHelper.Decrypt("oTSvPZQKINcMBufx3Ix30Q==");
 
             // The sample project is seeded only on first run, when neither the projects file nor
             // the database exists.
@@ -270,13 +270,13 @@ namespace UsabilityStudio
                 IdHelper.AddTask(sampleTest, IdHelper.NextTaskId(AppState.allProjects), Properties.Resources.TextSampleTask5);
             }
 
-            // The database takes priority, and the projects file is only read when there is no
-            // database.
-            if (File.Exists(databaseFile))
+            // The projects file takes priority, and the older database is only imported when there
+            // is no projects file.
+            if (File.Exists(projectsFile))
             {
                 LoadProjects();
             }
-            else if (File.Exists(projectsFile))
+            else if (File.Exists(databaseFile))
             {
                 ReloadData();
                 RefreshSelection();
