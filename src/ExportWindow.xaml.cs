@@ -38,14 +38,14 @@ namespace UsabilityStudio
         /// </summary>
         private struct ExportArguments
         {
-            public CodecSettings Session;
+            public CodecSettings Paths;
             public Session test;
             public Project project;
             public BackgroundWorker Worker;
             public string OutputPath;
         }
         private bool _isCanceled = false;
-        private CodecSettings session = new CodecSettings();
+        private CodecSettings paths = new CodecSettings();
         public bool IsBusy
         {
             get { return isBusy; }
@@ -56,10 +56,10 @@ namespace UsabilityStudio
             get { return _isCanceled; }
             set { _isCanceled = value; }
         }
-        public CodecSettings Session
+        public CodecSettings Paths
         {
-            get { return session; }
-            set { session = value; }
+            get { return paths; }
+            set { paths = value; }
         }
 
         private Session test = new Session();
@@ -90,9 +90,9 @@ namespace UsabilityStudio
             InitializeComponent();
         }
 
-        private static string _L(string _l)
+        private static string Localize(string text)
         {
-            return _l;
+            return text;
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace UsabilityStudio
         {
             ExportArguments arguments = (ExportArguments)e.Argument;
 
-            string folder = IdHelper.GetSessionPath(arguments.Session, arguments.project, arguments.test);
+            string folder = IdHelper.GetSessionPath(arguments.Paths, arguments.project, arguments.test);
             string screenPath = folder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("MddnF/29arg=");
             string cameraPath = folder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("tSKI3xsQALw=");
             string sidecarPath = folder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("cQADOuqiwlI=");
@@ -154,10 +154,10 @@ namespace UsabilityStudio
                     }
                     catch (Exception) { }
 
-                    arguments.Session.FindInstalledCodec();
+                    arguments.Paths.FindInstalledCodec();
                     // The output takes its frame rate from the screen stream and is created from the
                     // first screen frame, before any camera frame is drawn.
-                    outputFile.Create(arguments.OutputPath, screenStream.FrameRate, screenFile.GetFrame(0, screenStream), arguments.Session.CompressOptions);
+                    outputFile.Create(arguments.OutputPath, screenStream.FrameRate, screenFile.GetFrame(0, screenStream), arguments.Paths.CompressOptions);
 
                     System.Drawing.Imaging.ColorMatrix colorMatrix = new System.Drawing.Imaging.ColorMatrix();
                     // Matrix33 scales alpha, so the camera overlay is drawn at 80% opacity over the
@@ -321,7 +321,7 @@ namespace UsabilityStudio
             dialog.InitialFolder = folder;
 
             bool? dialogResult = dialog.ShowDialog(this);
-            if ((bool)(dialogResult == true))
+            if (dialogResult == true)
             {
                 // Only the folder changes. The file name typed earlier is kept.
                 PathTextBox.Text = dialog.SelectedPath + "\\" + fileName;
@@ -387,7 +387,7 @@ namespace UsabilityStudio
                 }
                 // The struct is passed by value, so the worker's changes to OutputPath never reach
                 // the caller or PathTextBox.
-                ExportArguments arguments = new ExportArguments() { project = this.Project, test = this.Test, Session = this.Session, Worker = worker, OutputPath = PathTextBox.Text };
+                ExportArguments arguments = new ExportArguments() { project = this.Project, test = this.Test, Paths = this.Paths, Worker = worker, OutputPath = PathTextBox.Text };
                 ExportButton.Content = UsabilityStudio.Properties.Resources.ButtonCancel;
                 IsBusy = true;
                 worker.RunWorkerAsync(arguments);
@@ -403,12 +403,10 @@ namespace UsabilityStudio
 
         private void usc_FileCompleted(object sender, EventArgs e)
         {
-            FileCompletedArgs args = (e as FileCompletedArgs);
         }
 
         private void usc_Completed(object sender, EventArgs e)
         {
-            CompletedArgs args = (e as CompletedArgs);
             System.GC.Collect();
             System.GC.WaitForPendingFinalizers();
         }
@@ -429,7 +427,7 @@ namespace UsabilityStudio
         private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             // The default output is the session folder plus the session name.
-            PathTextBox.Text = IdHelper.GetSessionPath(Session, Project, Test) + Test.Name + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("AAcwS8Muf6U=");
+            PathTextBox.Text = IdHelper.GetSessionPath(Paths, Project, Test) + Test.Name + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("AAcwS8Muf6U=");
             System.Windows.Input.Keyboard.Focus(PathTextBox);
         }
 

@@ -144,7 +144,7 @@ namespace UsabilityStudio
             ClosePreview();
             ExportWindow exportWindow = new ExportWindow();
             exportWindow.Owner = this;
-            exportWindow.Session = Paths;
+            exportWindow.Paths = Paths;
             exportWindow.Project = SelectedProject;
             exportWindow.Test = CurrentRecording;
             exportWindow.ShowDialog();
@@ -164,7 +164,7 @@ namespace UsabilityStudio
             player.HostWindow = this;
             player.Project = SelectedProject;
             player.CurrentRecording = CurrentRecording;
-            player.ActiveWorkspace = Paths;
+            player.Paths = Paths;
             player.WindowStyle = WindowStyle.None;
             player.WindowState = WindowState.Maximized;
             player.ShowDialog();

@@ -26,18 +26,18 @@ namespace UsabilityStudio
             get { return _Project; }
             set { _Project = value; }
         }
-        private CodecSettings _ActiveWorkspace = null;
-        public CodecSettings ActiveWorkspace
+        private CodecSettings _Paths = null;
+        public CodecSettings Paths
         {
-            get { return _ActiveWorkspace; }
-            set { _ActiveWorkspace = value; }
+            get { return _Paths; }
+            set { _Paths = value; }
         }
         public MainWindow HostWindow = null;
         /// <summary>
         /// Holds the button styles; the Play button's look is read from here by key on every state
         /// change.
         /// </summary>
-        System.Windows.ResourceDictionary rd = new System.Windows.ResourceDictionary();
+        System.Windows.ResourceDictionary buttonStyles = new System.Windows.ResourceDictionary();
         /// <summary>
         /// Stays true while the tracks are paused or stopped, so the next Play_Click starts them;
         /// Play_Click clears it when it starts playback.
@@ -47,7 +47,7 @@ namespace UsabilityStudio
         public PlayerWindow()
         {
             InitializeComponent();
-            rd.Source = new Uri(DiagnosticsHelper.Decrypt("EuDvnK/f9CKA4Tq9q9l0Jr/YlH4HYQ14"), UriKind.RelativeOrAbsolute);
+            buttonStyles.Source = new Uri(DiagnosticsHelper.Decrypt("EuDvnK/f9CKA4Tq9q9l0Jr/YlH4HYQ14"), UriKind.RelativeOrAbsolute);
             mainMedia.MediaOpened += player_MediaOpened;
         }
 
@@ -66,7 +66,7 @@ namespace UsabilityStudio
                 HostWindow.SaveProjects();
                 // Adjust Slider dimensions since its range is now set
                 progressSlider.Minimum = 0.0;
-                progressSlider.Maximum = (double)CurrentRecording.Duration;
+                progressSlider.Maximum = CurrentRecording.Duration;
                 Play_Click(); // start video as soon as it is loaded
             }
         }
@@ -75,10 +75,10 @@ namespace UsabilityStudio
         {
             // Pause the video
             mainMedia.Pause();
-            effectsMedia.Pause();
-            ambienceMedia.Pause();
+            cameraMedia.Pause();
+            soundMedia.Pause();
             // Adjust Button
-            Play.Style = rd[DiagnosticsHelper.Decrypt("BNDM77QbqBmNU80z1SjkymIi+aOr5nKW")] as Style;
+            Play.Style = buttonStyles[DiagnosticsHelper.Decrypt("BNDM77QbqBmNU80z1SjkymIi+aOr5nKW")] as Style;
             _IsPlaying = true;
         }
 
@@ -88,10 +88,10 @@ namespace UsabilityStudio
             {
                 // Start the video
                 mainMedia.Play();
-                effectsMedia.Play();
-                ambienceMedia.Play();
+                cameraMedia.Play();
+                soundMedia.Play();
                 // Adjust Button
-                Play.Style = rd[DiagnosticsHelper.Decrypt("kdHDRb/VWM5sv8/I7FMy3N9rjMWYlXxy")] as Style;
+                Play.Style = buttonStyles[DiagnosticsHelper.Decrypt("kdHDRb/VWM5sv8/I7FMy3N9rjMWYlXxy")] as Style;
                 _IsPlaying = false;
             }
             else
@@ -103,9 +103,9 @@ namespace UsabilityStudio
         private void Stop_Click()
         {
             mainMedia.Stop();
-            effectsMedia.Stop();
-            ambienceMedia.Stop();
-            Play.Style = rd[DiagnosticsHelper.Decrypt("BNDM77QbqBmNU80z1SjkymIi+aOr5nKW")] as Style;
+            cameraMedia.Stop();
+            soundMedia.Stop();
+            Play.Style = buttonStyles[DiagnosticsHelper.Decrypt("BNDM77QbqBmNU80z1SjkymIi+aOr5nKW")] as Style;
             _IsPlaying = true;
         }
 
@@ -126,7 +126,7 @@ namespace UsabilityStudio
                 // Each file found under its first name is moved to the name the track sources
                 // load. Window_Closed moves them back, so between sessions the folder keeps its
                 // first names.
-                string v = ActiveWorkspace.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
+                string v = Paths.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
                 if (File.Exists(v + DiagnosticsHelper.Decrypt("tSKI3xsQALw=")))
                     File.Move(v + DiagnosticsHelper.Decrypt("tSKI3xsQALw="), v + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="));
                 if (File.Exists(v + DiagnosticsHelper.Decrypt("MddnF/29arg=")))
@@ -135,11 +135,11 @@ namespace UsabilityStudio
                     File.Move(v + DiagnosticsHelper.Decrypt("cQADOuqiwlI="), v + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="));
                 // Sources are set only after the moves, so each Uri points at a file that exists.
                 mainMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
-                effectsMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
-                ambienceMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), UriKind.RelativeOrAbsolute);
+                cameraMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
+                soundMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), UriKind.RelativeOrAbsolute);
                 // Adjust Slider dimensions since its range is now set
                 progressSlider.Minimum = 0.0;
-                progressSlider.Maximum = (double)CurrentRecording.Duration;
+                progressSlider.Maximum = CurrentRecording.Duration;
                 // Forces the start branch of Play_Click regardless of earlier state.
                 _IsPlaying = true;
                 Play_Click(); // start video as soon as it is loaded
@@ -167,30 +167,30 @@ namespace UsabilityStudio
             {
                 TimeSpan ts = TimeSpan.FromSeconds(2);
                 mainMedia.Position -= ts;
-                effectsMedia.Position -= ts;
-                ambienceMedia.Position -= ts;
+                cameraMedia.Position -= ts;
+                soundMedia.Position -= ts;
             }
             if (Key.Left == e.Key && ModifierKeys.Shift == e.KeyboardDevice.Modifiers)
             {
                 TimeSpan ts = TimeSpan.FromSeconds(10);
                 mainMedia.Position -= ts;
-                effectsMedia.Position -= ts;
-                ambienceMedia.Position -= ts;
+                cameraMedia.Position -= ts;
+                soundMedia.Position -= ts;
             }
             // As with Left: Right alone moves forward 2 s, Shift+Right 10 s.
             if (Key.Right == e.Key && ModifierKeys.Shift != e.KeyboardDevice.Modifiers)
             {
                 TimeSpan ts = TimeSpan.FromSeconds(2);
                 mainMedia.Position += ts;
-                effectsMedia.Position += ts;
-                ambienceMedia.Position += ts;
+                cameraMedia.Position += ts;
+                soundMedia.Position += ts;
             }
             if (Key.Right == e.Key && ModifierKeys.Shift == e.KeyboardDevice.Modifiers)
             {
                 TimeSpan ts = TimeSpan.FromSeconds(10);
                 mainMedia.Position += ts;
-                effectsMedia.Position += ts;
-                ambienceMedia.Position += ts;
+                cameraMedia.Position += ts;
+                soundMedia.Position += ts;
             }
         }
 
@@ -203,7 +203,7 @@ namespace UsabilityStudio
         {
             // Reverses the renames from Window_Loaded, using the same folder path built the same
             // way.
-            string path = ActiveWorkspace.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
+            string path = Paths.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
             if (File.Exists(path + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="))) File.Move(path + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), path + DiagnosticsHelper.Decrypt("tSKI3xsQALw="));
             if (File.Exists(path + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="))) File.Move(path + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="), path + DiagnosticsHelper.Decrypt("MddnF/29arg="));
             if (File.Exists(path + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="))) File.Move(path + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), path + DiagnosticsHelper.Decrypt("cQADOuqiwlI="));
