@@ -132,31 +132,31 @@ namespace UsabilityStudio
         {
             get
             {
-                return m_frameRate;
+                return m_DefaultFrameRate;
             }
-            set { m_frameRate = value; }
+            set { m_DefaultFrameRate = value; }
         }
-        private int m_frameRate;
+        private int m_DefaultFrameRate;
 
         public string OutputFolder
         {
             get
             {
-                return m_ExecutablePath;
+                return m_OutputFolder;
             }
-            set { m_ExecutablePath = value; }
+            set { m_OutputFolder = value; }
         }
-        private string m_ExecutablePath;
+        private string m_OutputFolder;
 
         public string FileName
         {
             get
             {
-                return m_OpeName;
+                return m_FileName;
             }
-            set { m_OpeName = value; }
+            set { m_FileName = value; }
         }
-        private string m_OpeName;
+        private string m_FileName;
 
         public int Width
         {
@@ -182,11 +182,11 @@ namespace UsabilityStudio
         {
             get
             {
-                return m_UsorDisplayName;
+                return m_Suffix;
             }
-            set { m_UsorDisplayName = value; }
+            set { m_Suffix = value; }
         }
-        private string m_UsorDisplayName;
+        private string m_Suffix;
 
         public string CodecName
         {
@@ -202,11 +202,11 @@ namespace UsabilityStudio
         {
             get
             {
-                return m_VideoBR;
+                return m_FrameRate;
             }
-            set { m_VideoBR = value; }
+            set { m_FrameRate = value; }
         }
-        private int m_VideoBR;
+        private int m_FrameRate;
 
         /// <summary>
         /// Packs four characters low byte first, e.g. 'v','i','d','s' gives 0x73646976; each char
@@ -275,24 +275,24 @@ namespace UsabilityStudio
 
         public void FindInstalledCodec()
         {
-            ICINFO videowCinfo = new ICINFO();
+            ICINFO codecInfo = new ICINFO();
             Int32 fccType = MakeFourCC('v', 'i', 'd', 's');
             Int32 index = 0;
             // Steps through the installed compressors by index until ICInfo returns false.
-            while (ICInfo(fccType, index, videowCinfo))
+            while (ICInfo(fccType, index, codecInfo))
             {
-                IntPtr videoHic = ICOpen(videowCinfo.fccType, videowCinfo.fccHandler, ICMode.ICMODE_QUERY);
+                IntPtr videoHic = ICOpen(codecInfo.fccType, codecInfo.fccHandler, ICMode.ICMODE_QUERY);
                 if (videoHic != IntPtr.Zero)
                 {
-                    // Overwrites videowCinfo with the full description, which the comparison below
+                    // Overwrites codecInfo with the full description, which the comparison below
                     // needs.
-                    ICGetInfo(videoHic, videowCinfo, Marshal.SizeOf(videowCinfo));
+                    ICGetInfo(videoHic, codecInfo, Marshal.SizeOf(codecInfo));
                     // Exact, case-sensitive match with no trimming; when several match, the last
                     // one wins.
-                    if (videowCinfo.szDescription == CodecName)
+                    if (codecInfo.szDescription == CodecName)
                     {
-                        m_VideoCompressOption.fccType = (uint)videowCinfo.fccType;
-                        m_VideoCompressOption.fccHandler = (uint)videowCinfo.fccHandler;
+                        m_VideoCompressOption.fccType = (uint)codecInfo.fccType;
+                        m_VideoCompressOption.fccHandler = (uint)codecInfo.fccHandler;
                     }
                     ICClose(videoHic);
                 }
@@ -302,7 +302,7 @@ namespace UsabilityStudio
 
         }
         //ディレクトリに用いる文字の置き換え
-        private string ConvertTreatString(string targetvalue)
+        private string EscapeField(string targetvalue)
         {
             // Escapes the ':' separator along with CR, LF and quotes so a field cannot split the
             // settings line.
@@ -310,14 +310,14 @@ namespace UsabilityStudio
             targetvalue = targetvalue.Replace("\r", "{&r;}");
             targetvalue = targetvalue.Replace("\n", "{&n;}");
             targetvalue = targetvalue.Replace("\"", "{&dquot;}");
-            // An empty field becomes a single space, and ConvertRetransform turns a lone space
+            // An empty field becomes a single space, and UnescapeField turns a lone space
             // back into empty.
             if ("" == targetvalue)return " ";
             else return targetvalue;
         }
 
         //ディレクトリに用いた文字の再度置き換え
-        private string ConvertRetransform(string targetvalue)
+        private string UnescapeField(string targetvalue)
         {
             targetvalue = targetvalue.Replace("{&dp;}",":");
             targetvalue = targetvalue.Replace("{&r;}","\r");
@@ -334,7 +334,7 @@ namespace UsabilityStudio
         public string ToSettingsString()
         {
             string value = "";
-            value = "[" + ConvertTreatString(this.OutputFolder) + ":" + ConvertTreatString(FileName) + ":" + ConvertTreatString(Suffix) + ":" + ConvertTreatString(CodecName) + ":" + Width.ToString() + ":" + Height.ToString() + ":" + FrameRate.ToString() + "]";
+            value = "[" + EscapeField(this.OutputFolder) + ":" + EscapeField(FileName) + ":" + EscapeField(Suffix) + ":" + EscapeField(CodecName) + ":" + Width.ToString() + ":" + Height.ToString() + ":" + FrameRate.ToString() + "]";
             return value;
         }
 
@@ -350,16 +350,16 @@ namespace UsabilityStudio
                 // Safe to split on ':' only because the text fields were escaped when written.
                 values = targetItem.Split(':');
                 // An empty folder field keeps the folder as it was.
-                if (1 < values.Length && "" != ConvertRetransform(values[0]))
+                if (1 < values.Length && "" != UnescapeField(values[0]))
                 {
-                    this.OutputFolder = (ConvertRetransform(values[0]));
+                    this.OutputFolder = UnescapeField(values[0]);
                     // Keeps a trailing backslash so the folder can be joined directly with a file
                     // name.
                     if ("\\" != (OutputFolder.Substring(this.OutputFolder.Length - 1))) this.OutputFolder += "\\";
                 }
-                if (1 < values.Length) this.FileName = (ConvertRetransform(values[1]));
-                if (2 < values.Length) this.Suffix = (ConvertRetransform(values[2]));
-                if (3 < values.Length) this.CodecName = ConvertRetransform(values[3]);
+                if (1 < values.Length) this.FileName = UnescapeField(values[1]);
+                if (2 < values.Length) this.Suffix = UnescapeField(values[2]);
+                if (3 < values.Length) this.CodecName = UnescapeField(values[3]);
                 // Int32.Parse throws on text that is not a number, and the fields after it stay as
                 // they were.
                 if (4 < values.Length) this.Width = Int32.Parse(values[4]);
