@@ -49,9 +49,9 @@ namespace UsabilityStudio
 
       void Current_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
       {
-          CrashReport loginformation = new CrashReport();
+          CrashReport report = new CrashReport();
 
-          loginformation.Error = new ErrorDetail
+          report.Error = new ErrorDetail
           {
               Message = e.Exception.Message,
               StackTrace = e.Exception.StackTrace
@@ -66,7 +66,7 @@ namespace UsabilityStudio
                   StackTrace = e.Exception.InnerException.StackTrace
 
               };
-              loginformation.Error.InnerError = ex_1;
+              report.Error.InnerError = ex_1;
 
               if (null != e.Exception.InnerException.InnerException)
               {
@@ -93,7 +93,7 @@ namespace UsabilityStudio
           
           // The report is sent before shutdown, so the app closes after every unhandled dispatcher
           // error.
-          DiagnosticsHelper.sendCrashReport(loginformation);
+          DiagnosticsHelper.sendCrashReport(report);
 
           Application.Current.Shutdown();
       }

@@ -134,14 +134,14 @@ namespace UsabilityStudio
 
         public static Project CreateProject(CodecSettings Setting, System.Collections.ObjectModel.ObservableCollection<Project> projects, int projectId, string projectName, string projectDescription)
         {
-            Project nameProject = new Project();
-            nameProject.Id = projectId;
-            nameProject.Name = projectName;
-            nameProject.Description = projectDescription;
+            Project project = new Project();
+            project.Id = projectId;
+            project.Name = projectName;
+            project.Description = projectDescription;
             // The project is added to the list before its folder is made. If CreateDirectory
             // throws, the project stays in the list.
-            projects.Add(nameProject);
-            if (EnsureProjectDirectory(Setting, nameProject)) return nameProject;
+            projects.Add(project);
+            if (EnsureProjectDirectory(Setting, project)) return project;
             return null;
         }
 
@@ -159,9 +159,9 @@ namespace UsabilityStudio
         {
             // With no tasks the result is 1. With tasks 3 and 7 it is 8.
             int maxAllItemId = 1;
-            foreach (Project items in projects)
-                foreach (Session item in items.Sessions)
-                    foreach (SessionFile task in item.Tasks)
+            foreach (Project project in projects)
+                foreach (Session session in project.Sessions)
+                    foreach (SessionFile task in session.Tasks)
                     {
                         if (maxAllItemId <= task.Id)
                             maxAllItemId = task.Id + 1;

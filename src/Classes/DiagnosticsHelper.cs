@@ -28,8 +28,6 @@ namespace UsabilityStudio.Classes
 
         #region Methods
 
-        #region SIP: utils
-
         /// <summary>
         /// Reverses a Base64 Triple DES encryption keyed by the MD5 hash of a fixed phrase. Input
         /// that is not valid Base64 or was not encrypted with the same key and padding throws, so
@@ -63,8 +61,6 @@ namespace UsabilityStudio.Classes
 #endregion SIP: REA20
         }
 
-        #endregion
-
         /// <summary>
         /// The TryReadRegistryValue.
         /// </summary>
@@ -79,7 +75,6 @@ namespace UsabilityStudio.Classes
             // Callers get default(T) whenever this returns false, since an out parameter must be
             // set on every path.
             data = default(T);
-            #region SIP: BLA10
 
             // With an empty machine name this opens the local hive through the remote API.
             using (var baseKey = RegistryKey.OpenRemoteBaseKey(hive, string.Empty))
@@ -107,8 +102,6 @@ namespace UsabilityStudio.Classes
             }
 
             return false;
-
-#endregion SIP: BLA10
         }
 
         /// <summary>
@@ -117,8 +110,6 @@ namespace UsabilityStudio.Classes
         /// <returns>The <see cref="string"/>.</returns>
         private static string ReadUserId()
         {
-            #region SIP: REA40
-
             // Folder and file names are kept encrypted and decrypted at run time; the file path is
             // the folder plus a second decrypted part, so that part must begin with its own
             // separator.
@@ -138,8 +129,6 @@ namespace UsabilityStudio.Classes
 
             // An empty string means no id, and the report still goes out with a blank id field.
             return "";
-
-#endregion SIP: REA40
         }
 
         /// <summary>
@@ -153,7 +142,6 @@ namespace UsabilityStudio.Classes
             // ASCII encoding turns any non-ASCII character into '?', so callers pass data that is
             // already URL-encoded or Base64.
             var encoding = new System.Text.ASCIIEncoding();
-            #region SIP: REA130
 
             string postData = Decrypt("w2BW+9Rbc00=") + data;
             byte[] bytes = encoding.GetBytes(postData);
@@ -198,8 +186,6 @@ namespace UsabilityStudio.Classes
             }
 
             return response;
-
-#endregion SIP: REA130
         }
 
         /// <summary>
@@ -209,9 +195,6 @@ namespace UsabilityStudio.Classes
         /// <param name="stack">The stack<see cref="string"/>.</param>
         public static void SendBugReport(string message, string stack)
         {
-
-            #region SIP: REA140
-
             //  Gather system informations
             string frameworks = Decrypt("BitsHgYnLM3GF6QOs0F1EjKcLPKhTLQH");
             // Versions come one per line under a decrypted heading, and a separator closes the
@@ -224,10 +207,10 @@ namespace UsabilityStudio.Classes
 
             frameworks += "\r\n---\r\n";
 
-            RegistrationInfo MyPatchInfo = new RegistrationInfo();
+            RegistrationInfo registration = new RegistrationInfo();
             var contact = "";
-            if (true == MyPatchInfo.IsRegistered)
-                contact = MyPatchInfo.RegisteredName + " (" + MyPatchInfo.RegisteredEmail + ")";
+            if (true == registration.IsRegistered)
+                contact = registration.RegisteredName + " (" + registration.RegisteredEmail + ")";
             else
                 contact = Decrypt("KoIbKk2r5zFcyZVLonb/qw==");
             // The version is read from the file of an assembly loaded by a decrypted name; if that
@@ -258,8 +241,6 @@ namespace UsabilityStudio.Classes
             // Sending a report always ends the application when a WPF application is running.
             if (null != Application.Current)
                 Application.Current.Shutdown();
-
-#endregion SIP: REA140
         }
 
         /// <summary>
@@ -271,7 +252,6 @@ namespace UsabilityStudio.Classes
             // Versions are gathered from the root of each NDP subkey and from its Client and Full
             // children, with duplicates dropped.
             Collection<Version> versions = new Collection<Version>();
-            #region SIP: REA150
 
             var key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP");
             if (key != null)
@@ -295,8 +275,6 @@ namespace UsabilityStudio.Classes
             }
 
             return versions;
-
-#endregion SIP: REA150
         }
 
         /// <summary>
@@ -307,9 +285,6 @@ namespace UsabilityStudio.Classes
         /// <param name="versions">The versions<see cref="Collection{Version}"/>.</param>
         private static void AddVersion(RegistryKey parentKey, string subVersionName, Collection<Version> versions)
         {
-
-            #region SIP: REA160
-
             if (parentKey != null)
             {
                 // Only keys whose Install value reads as "1" are counted, whatever its registry
@@ -337,8 +312,6 @@ namespace UsabilityStudio.Classes
                         versions.Add(ver);
                 }
             }
-
-#endregion SIP: REA160
         }
 
         /// <summary>
@@ -371,8 +344,6 @@ namespace UsabilityStudio.Classes
         /// <param name="report">The report<see cref="CrashReport"/>.</param>
         public static void sendCrashReport(CrashReport report)
         {
-            #region SIP: REA170
-
             // The report is serialized to JSON and then Base64, so PostData's ASCII encoding does
             // not alter it.
             var base64 = GetBase64String(JsonConvert.SerializeObject(report), Encoding.UTF8);
@@ -390,8 +361,6 @@ namespace UsabilityStudio.Classes
             // The application always shuts down afterwards, even if posting failed; a null
             // Application.Current throws here.
             Application.Current.Shutdown();
-
-#endregion SIP: REA170
         }
 
         #endregion

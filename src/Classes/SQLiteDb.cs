@@ -130,10 +130,8 @@ namespace UsabilityStudio.Classes
             using (m_Cmd)
             using (da)
                 da.Fill(dataSet);
-            DataTable m_dataTable = new DataTable();
             // Only the first result set is returned; Table is never updated by this method.
-            m_dataTable = dataSet.Tables[0];
-            return m_dataTable;
+            return dataSet.Tables[0];
         }
 
         /// <summary>

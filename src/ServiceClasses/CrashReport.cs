@@ -40,8 +40,8 @@ namespace UsabilityStudio.ServiceClasses
             OsDescription = os.VersionString + DiagnosticsHelper.Decrypt("kJS36gZiyWnKBimqP8YwcQ==") + os.Platform;
 
             
-            RegistrationInfo hardwareInfo = new RegistrationInfo();
-            MachineId = hardwareInfo.MachineKey;
+            RegistrationInfo registration = new RegistrationInfo();
+            MachineId = registration.MachineKey;
         }
 
         /// <summary>
