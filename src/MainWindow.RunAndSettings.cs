@@ -23,24 +23,17 @@ namespace UsabilityStudio
     {
         private void DeleteSession()
         {
-            Project project;
-            project = (Project)(projectsList.SelectedItem);
-            ObservableCollection<Session> sessions;
-            sessions = (ObservableCollection<Session>)(ctrlSessionsList.ItemsSource);
-            Session session;
-            session = (Session)(ctrlSessionsList.SelectedItem);
-            int selectedIndex;
-            selectedIndex = ctrlSessionsList.SelectedIndex;
-            string question;
-            ConfirmDialog dialog;
+            Project project = (Project)projectsList.SelectedItem;
+            Session session = (Session)ctrlSessionsList.SelectedItem;
+            int selectedIndex = ctrlSessionsList.SelectedIndex;
             // Nothing happens unless both a project and a session are selected.
             if (session != null && !(null == project))
             {
-                question = UsabilityStudio.Properties.Resources.QuestionDeleteTest;
+                string question = UsabilityStudio.Properties.Resources.QuestionDeleteTest;
                 // "{%1}" is the placeholder in the resource text, and it is replaced by the
                 // session name.
                 question = question.Replace("{%1}", session.Name);
-                dialog = new UsabilityStudio.ConfirmDialog();
+                ConfirmDialog dialog = new UsabilityStudio.ConfirmDialog();
                 dialog.WindowTitle = UsabilityStudio.Properties.Resources.TextUsabilityStudio;
                 dialog.Question = question;
                 dialog.Owner = this;
@@ -87,11 +80,10 @@ namespace UsabilityStudio
             // underneath it. It is reopened only if the database file exists in the folder that
             // results, so a new empty folder leaves it closed.
             Db.Close();
-            SettingsWindow owner;
-            owner = new UsabilityStudio.SettingsWindow();
-            owner.Owner = this;
-            owner.Paths = Paths;
-            owner.ShowDialog();
+            SettingsWindow settingsWindow = new UsabilityStudio.SettingsWindow();
+            settingsWindow.Owner = this;
+            settingsWindow.Paths = Paths;
+            settingsWindow.ShowDialog();
             // Settings are saved before session paths are rebuilt. Both use the Paths values as
             // edited in the dialog.
             SaveRegistration();
@@ -209,16 +201,13 @@ namespace UsabilityStudio
             // inside it.
             if (false == System.IO.Directory.Exists(settingsFolder))
                 System.IO.Directory.CreateDirectory(settingsFolder);
-            string settingsFile;
-            settingsFile = settingsFolder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("yfC+wtR2qlM=");
+            string settingsFile = settingsFolder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("yfC+wtR2qlM=");
             if (true == System.IO.File.Exists(settingsFile))
             {
-                System.IO.StreamReader reader;
                 // The Unicode encoding must match the writer in SaveRegistration. Only the first
                 // line is read. An empty or missing line leaves Paths unchanged.
-                reader = new System.IO.StreamReader(settingsFile, System.Text.Encoding.Unicode);
-                string line;
-                line = reader.ReadLine();
+                System.IO.StreamReader reader = new System.IO.StreamReader(settingsFile, System.Text.Encoding.Unicode);
+                string line = reader.ReadLine();
                 reader.Close();
                 if ("" != line && null != line)
                     Paths.ParseSettings(line);
@@ -231,11 +220,9 @@ namespace UsabilityStudio
                 UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("og3SuK3nakj5nUbmDpfwSKqZ30Sxoarg");
             if (false == System.IO.Directory.Exists(settingsFolder))
                 System.IO.Directory.CreateDirectory(settingsFolder);
-            string settingsFile;
-            settingsFile = settingsFolder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("yfC+wtR2qlM=");
-            System.IO.StreamWriter writer;
+            string settingsFile = settingsFolder + UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("yfC+wtR2qlM=");
             // Passing false overwrites the file, so it always holds a single settings line.
-            writer = new System.IO.StreamWriter(settingsFile, false, System.Text.Encoding.Unicode);
+            System.IO.StreamWriter writer = new System.IO.StreamWriter(settingsFile, false, System.Text.Encoding.Unicode);
             writer.WriteLine(Paths.ToSettingsString());
             writer.Close();
         }
@@ -286,12 +273,10 @@ namespace UsabilityStudio
                     }
                     else
                     {
-                        Session session;
-                        session = (Session)(ctrlSessionsList.SelectedItem);
+                        Session session = (Session)ctrlSessionsList.SelectedItem;
                         if (true == session.HasRecording)
                         {
-                            string question;
-                            question = UsabilityStudio.Properties.Resources.QuestionReplaceSession;
+                            string question = UsabilityStudio.Properties.Resources.QuestionReplaceSession;
                             question = question.Replace("{%1}", session.Name);
                             // Declining keeps the existing recording; nothing is written to the
                             // registry and no process is started.
@@ -309,18 +294,14 @@ namespace UsabilityStudio
                             registryKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("AHkuRMP9X2KiDdK4redqSPmdRuYOl/BIGUckK7/nar0lHg1wL0PYxQ=="), RegistryKeyPermissionCheck.ReadWriteSubTree);
                         if (null != registryKey)
                         {
-                            string untitledText;
-                            untitledText = UsabilityStudio.Properties.Resources.TextUntitled;
-                            System.Security.Cryptography.MD5 md5;
-                            md5 = System.Security.Cryptography.MD5.Create();
-                            byte[] hash;
+                            string untitledText = UsabilityStudio.Properties.Resources.TextUntitled;
+                            System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
                             // The recorder gets the MD5 of the localized untitled text as 32
                             // lowercase hex digits ("x2" per byte). The bytes come from
                             // Encoding.Default, so the result depends on the system ANSI code
                             // page.
-                            hash = md5.ComputeHash(System.Text.Encoding.Default.GetBytes(untitledText));
-                            System.Text.StringBuilder hashText;
-                            hashText = new System.Text.StringBuilder();
+                            byte[] hash = md5.ComputeHash(System.Text.Encoding.Default.GetBytes(untitledText));
+                            System.Text.StringBuilder hashText = new System.Text.StringBuilder();
                             for (int index = 0; index < hash.Length; index++)
                                 hashText.Append(hash[index].ToString("x2"));
                             // Values from a previous run are removed before being rewritten.
@@ -335,15 +316,11 @@ namespace UsabilityStudio
                             registryKey.DeleteValue(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("2qU9HcfJfeg="), false);
                             registryKey.DeleteValue(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("fZg/68BG+Mg="), false);
                             registryKey.DeleteValue(UsabilityStudio.Classes.DiagnosticsHelper.Decrypt("YbV0LQcOwl0="), false);
-                            string taskList;
-                            taskList = "";
+                            string taskList = "";
                             if (null != ctrlSessionsList.SelectedItem)
                             {
-                                Session selectedSession;
-                                selectedSession = (Session)(ctrlSessionsList.SelectedItem);
-                                System.Collections.Generic.ICollection<SessionFile> files;
-                                files = selectedSession.Tasks;
-                                foreach (SessionFile file in files)
+                                Session selectedSession = (Session)ctrlSessionsList.SelectedItem;
+                                foreach (SessionFile file in selectedSession.Tasks)
                                     taskList += file.Description + ";";
                             }
                             System.Random random;
