@@ -105,8 +105,8 @@ namespace UsabilityStudio
 
             string metaInfo = JsonConvert.SerializeObject(metaList);
 
-            FileStream zipFile = new FileStream(saveDialog.FileName, FileMode.Create);
-            BinaryWriter bw = new BinaryWriter(zipFile);
+            FileStream packFile = new FileStream(saveDialog.FileName, FileMode.Create);
+            BinaryWriter bw = new BinaryWriter(packFile);
             try
             {
                 string bwInfo = "Usability Studio Project Pack";
@@ -139,7 +139,7 @@ namespace UsabilityStudio
             {
                 // A file that cannot be read still leaves the pack closed.
                 bw.Close();
-                zipFile.Close();
+                packFile.Close();
             }
         }
 

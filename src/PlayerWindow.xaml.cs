@@ -42,7 +42,7 @@ namespace UsabilityStudio
         /// Stays true while the tracks are paused or stopped, so the next Play_Click starts them;
         /// Play_Click clears it when it starts playback.
         /// </summary>
-        bool _IsPlaying = false;
+        bool _IsPaused = false;
 
         public PlayerWindow()
         {
@@ -59,7 +59,7 @@ namespace UsabilityStudio
             CurrentRecording.Duration = (int)mainMedia.NaturalDuration.TimeSpan.TotalMilliseconds;
             if (saveDuration != _CurrentRecording.Duration)
             {
-                // Stop sets _IsPlaying to true, so the Play_Click below starts playback rather
+                // Stop sets _IsPaused to true, so the Play_Click below starts playback rather
                 // than pausing.
                 Stop_Click();
                 HostWindow.ctrlSessionsList.Items.Refresh();
@@ -79,12 +79,12 @@ namespace UsabilityStudio
             soundMedia.Pause();
             // Adjust Button
             Play.Style = buttonStyles[DiagnosticsHelper.Decrypt("BNDM77QbqBmNU80z1SjkymIi+aOr5nKW")] as Style;
-            _IsPlaying = true;
+            _IsPaused = true;
         }
 
         private void Play_Click()
         {
-            if (_IsPlaying)
+            if (_IsPaused)
             {
                 // Start the video
                 mainMedia.Play();
@@ -92,7 +92,7 @@ namespace UsabilityStudio
                 soundMedia.Play();
                 // Adjust Button
                 Play.Style = buttonStyles[DiagnosticsHelper.Decrypt("kdHDRb/VWM5sv8/I7FMy3N9rjMWYlXxy")] as Style;
-                _IsPlaying = false;
+                _IsPaused = false;
             }
             else
             {
@@ -106,7 +106,7 @@ namespace UsabilityStudio
             cameraMedia.Stop();
             soundMedia.Stop();
             Play.Style = buttonStyles[DiagnosticsHelper.Decrypt("BNDM77QbqBmNU80z1SjkymIi+aOr5nKW")] as Style;
-            _IsPlaying = true;
+            _IsPaused = true;
         }
 
         private void Play_Click(object sender, RoutedEventArgs e)
@@ -126,22 +126,22 @@ namespace UsabilityStudio
                 // Each file found under its first name is moved to the name the track sources
                 // load. Window_Closed moves them back, so between sessions the folder keeps its
                 // first names.
-                string v = Paths.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
-                if (File.Exists(v + DiagnosticsHelper.Decrypt("tSKI3xsQALw=")))
-                    File.Move(v + DiagnosticsHelper.Decrypt("tSKI3xsQALw="), v + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="));
-                if (File.Exists(v + DiagnosticsHelper.Decrypt("MddnF/29arg=")))
-                    File.Move(v + DiagnosticsHelper.Decrypt("MddnF/29arg="), v + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="));
-                if (File.Exists(v + DiagnosticsHelper.Decrypt("cQADOuqiwlI=")))
-                    File.Move(v + DiagnosticsHelper.Decrypt("cQADOuqiwlI="), v + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="));
+                string path = Paths.OutputFolder + Project.FolderName + @"\" + CurrentRecording.FolderName + @"\";
+                if (File.Exists(path + DiagnosticsHelper.Decrypt("tSKI3xsQALw=")))
+                    File.Move(path + DiagnosticsHelper.Decrypt("tSKI3xsQALw="), path + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="));
+                if (File.Exists(path + DiagnosticsHelper.Decrypt("MddnF/29arg=")))
+                    File.Move(path + DiagnosticsHelper.Decrypt("MddnF/29arg="), path + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="));
+                if (File.Exists(path + DiagnosticsHelper.Decrypt("cQADOuqiwlI=")))
+                    File.Move(path + DiagnosticsHelper.Decrypt("cQADOuqiwlI="), path + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="));
                 // Sources are set only after the moves, so each Uri points at a file that exists.
-                mainMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
-                cameraMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
-                soundMedia.Source = new Uri(v + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), UriKind.RelativeOrAbsolute);
+                mainMedia.Source = new Uri(path + DiagnosticsHelper.Decrypt("l50UNMtmnvvFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
+                cameraMedia.Source = new Uri(path + DiagnosticsHelper.Decrypt("8vvfxQlLeifFiUGzQTfrBQ=="), UriKind.RelativeOrAbsolute);
+                soundMedia.Source = new Uri(path + DiagnosticsHelper.Decrypt("s9WsVIkFvICDP4ZVysDiUA=="), UriKind.RelativeOrAbsolute);
                 // Adjust Slider dimensions since its range is now set
                 progressSlider.Minimum = 0.0;
                 progressSlider.Maximum = CurrentRecording.Duration;
                 // Forces the start branch of Play_Click regardless of earlier state.
-                _IsPlaying = true;
+                _IsPaused = true;
                 Play_Click(); // start video as soon as it is loaded
             }
             catch (Exception ex)
@@ -157,7 +157,7 @@ namespace UsabilityStudio
             if (Key.Escape == e.Key) Close();
             if (Key.Space == e.Key)
             {
-                if (_IsPlaying)
+                if (_IsPaused)
                     Play_Click();
                 else
                     PlayerPause();
